@@ -25,7 +25,6 @@ using Block = NXOpen.Block;
 using Body = NXOpen.Body;
 using CartesianCoordinateSystem = NXOpen.CartesianCoordinateSystem;
 using Curve = NXOpen.Curve;
-using Component = NXOpen.Assemblies.Component;
 using Direction = NXOpen.Direction;
 using Edge = NXOpen.Edge;
 using EdgeType = NXOpen.EdgeType;
@@ -48,6 +47,7 @@ using UFConstants = NXOpen.UF.UFConstants;
 using View = NXOpen.View;
 
 namespace Selmevex.Core.Component.Cad.Implementation.Formats;
+using Component = NXOpen.Assemblies.Component;
 
 public static partial class Program
 {

@@ -19,7 +19,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
     using Selmevex.Core.Framework.Utility.Math;
     using Microsoft.Extensions.Logging;
     using NXOpen;
-    using NXOpen.UF.UFPs;
+    using static NXOpen.UF.UFPs;
+    using Layer = NXOpen.Layer;
 
     public static partial class Program
     {
@@ -83,7 +84,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     }
 
                     var fittingOption = string.Empty;
-                    ufSession.UF.GetCustomerDefault("UG_viewFittingOption", 0, ref fittingOption);
+                    ufSession.UF.GetCustomerDefault("UG_viewFittingOption", 0, out fittingOption);
                     // If the customer default is missing or cannot be parsed, TryParse leaves the
                     // enum at its default value, and Orient uses that.
                     Enum.TryParse(fittingOption, out View.ScaleAdjustment scaleAdjustment);

@@ -97,7 +97,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                         {
                                             uint asciiNoteEntityId = GetEntityId(asciiNote);
                                             logger.LogDebug("    section" + iSection + ": (" + asciiNote + " = " + asciiNoteEntityId + ")");
-                                            List<DisplayableObject> displayableObjects = ConvertAnnotationToLinesAndText(nxPart, ref layerIdToNXObjectsMap,
+                                            Tag displayableObjects = ConvertAnnotationToLinesAndText(nxPart, ref layerIdToNXObjectsMap,
                                                 asciiNote.Tag, viewNameToViewMap, gbd, null, sectionName, "");
                                             UnpackGroupOfLinesAndText(displayableObjects, gbd, sectionName);
                                             tags.Add(asciiNote.Tag);
@@ -295,7 +295,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
             // Walk the tags of the results of the annotation conversion to unpack a group of one or more lines or text
             List<DisplayableObject> collectionOfDisplayableObjects = new List<DisplayableObject>();
-            List<DisplayableObject> displayableObjects = ConvertAnnotationToLinesAndText(
+            Tag displayableObjects = ConvertAnnotationToLinesAndText(
                 annotation.OwningPart as NXOpen.Part, ref layerIdToNXObjectsMap, displayableTag, viewNameToViewMap, gbd, collectionOfDisplayableObjects,
                 annotationName, viewName);
             UnpackGroupOfLinesAndText(displayableObjects, gbd, annotationName);

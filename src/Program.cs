@@ -218,13 +218,13 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             Tag[] objList;
             ufSession.Modl.CreateList(out objList);
             Tag foundObject = Tag.Null;
-            ufSession.View.CycleObjects(viewTag, UFView.CycleObjectsEnum.VisibleObjects, out foundObject);
+            ufSession.View.CycleObjects(viewTag, UFView.CycleObjectsEnum.VisibleObjects, ref foundObject);
             // CycleObjects returns Tag.Null once the visible objects are exhausted. A view with
             // nothing visible gives an empty list.
             while (foundObject != Tag.Null)
             {
                 ufSession.Modl.PutListItem(ref objList, foundObject);
-                ufSession.View.CycleObjects(viewTag, UFView.CycleObjectsEnum.VisibleObjects, out foundObject);
+                ufSession.View.CycleObjects(viewTag, UFView.CycleObjectsEnum.VisibleObjects, ref foundObject);
             }
             return objList;
         }
