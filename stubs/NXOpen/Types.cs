@@ -187,6 +187,7 @@ namespace NXOpen.Annotations
     public partial class FcfFrameData : TransientObject { }
     public partial class LineWeldData : TransientObject { }
     public partial class LineWeldSideData : TransientObject { }
+    public partial struct Value { }
 }
 
 namespace NXOpen.Assemblies
@@ -209,7 +210,13 @@ namespace NXOpen.Features
     public partial class BodyFeature : Feature { }
     public partial class Extrude : BodyFeature { }
     public partial class DatumCsys : Feature { }
-    public partial class FlatPattern : Feature { }
+    public partial class FlatPattern : Feature
+    {
+        public partial struct ObjectDataGeneral { }
+        public partial struct ObjectDataEdge { }
+        public partial struct ObjectDataFace { }
+        public partial struct ObjectDataCsys { }
+    }
     public partial class MasterCut : Feature { }
     public partial class PointFeature : Feature { }
     public partial class FeatureSign { }
@@ -240,6 +247,11 @@ namespace NXOpen.Preferences
 namespace NXOpen.UF
 {
     public partial class UFSession : NXOpen.Utilities.BaseSession { }
+    public partial class UFConstants { }
+    public partial class UFPs
+    {
+        public partial struct Unexported { }
+    }
 }
 
 // Namespaces that the translator only imports: each needs a type to exist in the assembly.
