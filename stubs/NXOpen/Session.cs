@@ -430,7 +430,8 @@ namespace NXOpen
 
         public bool IsOccurrence => PrototypeObject != null;
 
-        public INXObject Prototype => PrototypeObject;
+        /// <summary>The prototype of an occurrence (a component answers its part), else null.</summary>
+        public virtual INXObject Prototype => PrototypeObject;
 
         public Component OwningComponent => Component;
 
