@@ -794,6 +794,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 binding.SendTimeout = TimeSpan.FromMinutes(15); // this may take some time and weigh heavily upon system load, we don't want it timing out.
                 binding.MaxReceivedMessageSize = int.MaxValue;
                 binding.MaxBufferSize = int.MaxValue;
+                binding.TransferMode = TransferMode.Streamed; // Mono's pipe client works only in streamed mode
 
                 var myPid = getPIDFrom_UGII_TMP_DIR().ToString(CultureInfo.InvariantCulture);
 

@@ -290,6 +290,15 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         }
 
         /// <summary>
+        /// Gives the objects of type T on the listed layers, layer by layer, from a map built by
+        /// GetNXObjectsInAllLayers. A layer missing from the map holds nothing.
+        /// </summary>
+        private static IEnumerable<T> GetObjectsInLayers<T>(IEnumerable<int> layerIds, Dictionary<int, List<NXOpen.NXObject>> layerIdToNXObjectsMap)
+        {
+            return layerIds.Where(layerIdToNXObjectsMap.ContainsKey).SelectMany(layerId => layerIdToNXObjectsMap[layerId]).OfType<T>();
+        }
+
+        /// <summary>
         /// Renames each tolerance display instance in layers 1 to 256 after its own entity id. It
         /// also renames the feature control frames and dimensions of its tolerance feature after
         /// that same id, so they can be linked back to the instance.

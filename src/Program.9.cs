@@ -164,6 +164,29 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         }
 
         /// <summary>
+        /// Renames each drafting annotation, that is each annotation that depends on one of the
+        /// part's modeling views, to the "ANARKID-&lt;entityId&gt;" name through HijackName, which
+        /// keeps its original name first.
+        /// </summary>
+        private static void HijackDraftingAnnotationNames(Part part)
+        {
+            using var method = logger.BeginScope(nameof(HijackDraftingAnnotationNames));
+            foreach (ModelingView modelingView in part.ModelingViews)
+            {
+                Tag annotationTag = Tag.Null;
+                ufSession.View.CycleObjects(modelingView.Tag, UFView.CycleObjectsEnum.VIEW_RELATED_ANNOTATIONS, ref annotationTag);
+                while (annotationTag != Tag.Null)
+                {
+                    if (GetNXObjectFromTag(annotationTag) is NXOpen.Annotations.Annotation annotation)
+                    {
+                        HijackName(annotation, GetEntityId(annotation));
+                    }
+                    ufSession.View.CycleObjects(modelingView.Tag, UFView.CycleObjectsEnum.VIEW_RELATED_ANNOTATIONS, ref annotationTag);
+                }
+            }
+        }
+
+        /// <summary>
         /// Swaps faces of uncut bodies for the matching faces of the cut body in each section view
         /// of the annotation. Returns null when cut views are disabled, when the annotation is in
         /// no cut view, or when anything fails, so the caller can fall back to the plain associated
