@@ -24,20 +24,14 @@ namespace NXOpen
             Visible
         }
 
-        /// <summary>An undo mark: the number of tags made when it was set.</summary>
-        public class UndoMarkId
+        /// <summary>An undo mark's number; 0 is none.</summary>
+        public enum UndoMarkId : uint
         {
-            internal uint TagCount;
-            internal string Name;
-
-            public static bool operator ==(UndoMarkId a, UndoMarkId b) => ReferenceEquals(a, b) || (a is not null && b is not null && a.TagCount == b.TagCount && a.Name == b.Name);
-
-            public static bool operator !=(UndoMarkId a, UndoMarkId b) => !(a == b);
-
-            public override bool Equals(object obj) => obj is UndoMarkId other && this == other;
-
-            public override int GetHashCode() => (int)TagCount;
         }
+
+        /// <summary>For each undo mark, the number of tags made when it was set.</summary>
+        readonly Dictionary<UndoMarkId, uint> marks = new Dictionary<UndoMarkId, uint>();
+        uint lastMark;
 
         Session()
         {
@@ -54,14 +48,17 @@ namespace NXOpen
 
         public Update UpdateManager { get; } = new Update();
 
-        public UndoMarkId SetUndoMark(MarkVisibility visibility, string name) => new UndoMarkId { TagCount = TagCount, Name = name };
+        public UndoMarkId SetUndoMark(MarkVisibility visibility, string name)
+        {
+            var mark = (UndoMarkId)(++lastMark);
+            marks[mark] = TagCount;
+            return mark;
+        }
 
         /// <summary>Removes every object made after the mark was set.</summary>
-        public void UndoToMark(UndoMarkId mark, string name) => UndoTo(mark.TagCount);
+        public void UndoToMark(UndoMarkId mark, string name) => UndoTo(marks[mark]);
 
-        public void DeleteUndoMark(UndoMarkId mark, string name)
-        {
-        }
+        public void DeleteUndoMark(UndoMarkId mark, string name) => marks.Remove(mark);
 
         internal void UndoTo(uint tagCount)
         {
