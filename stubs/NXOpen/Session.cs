@@ -29,8 +29,8 @@ namespace NXOpen
         {
         }
 
-        /// <summary>For each undo mark, the number of tags made when it was set.</summary>
-        readonly Dictionary<UndoMarkId, uint> marks = new Dictionary<UndoMarkId, uint>();
+        /// <summary>For each undo mark, the state of the session when it was set.</summary>
+        readonly Dictionary<UndoMarkId, UndoState> marks = new Dictionary<UndoMarkId, UndoState>();
         uint lastMark;
 
         Session()
@@ -51,7 +51,7 @@ namespace NXOpen
         public UndoMarkId SetUndoMark(MarkVisibility visibility, string name)
         {
             var mark = (UndoMarkId)(++lastMark);
-            marks[mark] = TagCount;
+            marks[mark] = Mark();
             return mark;
         }
 
@@ -60,14 +60,38 @@ namespace NXOpen
 
         public void DeleteUndoMark(UndoMarkId mark, string name) => marks.Remove(mark);
 
-        internal void UndoTo(uint tagCount)
+        /// <summary>
+        /// What an undo goes back to: the objects made so far (by their tags) and every element
+        /// of the loaded parts with its values and children. Objects removed after the mark are
+        /// not brought back.
+        /// </summary>
+        internal sealed class UndoState
         {
-            foreach (var obj in Registered.OfType<TaggedObject>().Where(o => (uint)o.Tag > tagCount && o.Home != null && o.Home.Objects.Contains(o)).ToList())
+            internal uint TagCount;
+            internal List<(XElement element, XAttribute[] attributes, XNode[] nodes)> Elements;
+        }
+
+        internal UndoState Mark() => new UndoState
+        {
+            TagCount = TagCount,
+            Elements = Parts.ToArray().SelectMany(p => p.Document.Root.DescendantsAndSelf())
+                .Select(e => (e, e.Attributes().Select(a => new XAttribute(a)).ToArray(), e.Nodes().ToArray())).ToList()
+        };
+
+        /// <summary>Removes every object made after the mark and puts back the values and children the elements had.</summary>
+        internal void UndoTo(UndoState state)
+        {
+            foreach (var obj in Registered.OfType<TaggedObject>().Where(o => (uint)o.Tag > state.TagCount && o.Home != null && o.Home.Objects.Contains(o)).ToList())
             {
                 if (obj.Home.Objects.Contains(obj))
                 {
                     obj.Home.Remove(obj);
                 }
+            }
+            foreach (var (element, attributes, nodes) in state.Elements)
+            {
+                element.ReplaceAttributes(attributes);
+                element.ReplaceNodes(nodes);
             }
         }
     }

@@ -252,7 +252,7 @@ namespace NXOpen.UF
     /// <summary>Undo marks: an undo removes the objects made after the mark was set.</summary>
     public class UFUndo
     {
-        readonly Dictionary<int, uint> marks = new Dictionary<int, uint>();
+        readonly Dictionary<int, Session.UndoState> marks = new Dictionary<int, Session.UndoState>();
         int lastMark;
 
         public enum UserVisibility
@@ -264,7 +264,7 @@ namespace NXOpen.UF
         public void SetMark(UserVisibility visibility, string name, out int markId)
         {
             markId = ++lastMark;
-            marks.Add(markId, Session.GetSession().TagCount);
+            marks.Add(markId, Session.GetSession().Mark());
         }
 
         public void UndoToMark(int markId, string name) => Session.GetSession().UndoTo(marks[markId]);

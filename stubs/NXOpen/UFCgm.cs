@@ -10,12 +10,12 @@
 // Coordinates (invariant culture, part units) are view coordinates (see UFView.cs) measured from
 // the lower-left corner of the view's xy clip (from the view's centre when it has no clip). Other
 // objects are not drawn; text is written as text whatever the text mode and fonts. ImportCgm makes
-// a Line (startPoint, endPoint) for each LINE and a Note (annotationOrigin, text) for each TEXT in
+// a Line (start, end) for each LINE and a Note (annotationOrigin, a Text child per line) for each TEXT in
 // the work part, at z = 0, on the work layer.
 //
 // Part export writes the listed objects' elements into a new part file (the format of Model.cs).
 // Part import copies the class elements of such a file into the work part with new ids; their
-// point attributes (coordinates, startPoint, endPoint, annotationOrigin: x y z; points: x y z ...)
+// point attributes (coordinates, start, end, annotationOrigin: x y z; points: x y z ...)
 // are placed by the matrix, origin and scale (p -> origin + scale (x X + y Y + z Z), X Y Z the rows
 // of the matrix); layer_mode 0 puts them on the work layer; group_mode 1 makes a group of them:
 //   <Group layer="5" members="101 102 103"/>    the group's members by id
@@ -124,14 +124,14 @@ namespace NXOpen.UF
                 if (words[0] == "LINE")
                 {
                     part.Create<Line>(new XElement("Line", new XAttribute("layer", part.WorkLayerNumber),
-                        new XAttribute("startPoint", words[1] + " " + words[2] + " 0"),
-                        new XAttribute("endPoint", words[3] + " 0")));
+                        new XAttribute("start", words[1] + " " + words[2] + " 0"),
+                        new XAttribute("end", words[3] + " 0")));
                 }
                 else if (words[0] == "TEXT")
                 {
                     string text = System.Text.RegularExpressions.Regex.Replace(words.Length > 3 ? words[3] : "", @"\\(.)", m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value);
                     part.Create<Note>(new XElement("Note", new XAttribute("layer", part.WorkLayerNumber),
-                        new XAttribute("annotationOrigin", words[1] + " " + words[2] + " 0"), new XAttribute("text", text)));
+                        new XAttribute("annotationOrigin", words[1] + " " + words[2] + " 0"), text.Split('\n').Select(line => new XElement("Text", line))));
                 }
             }
         }
@@ -139,7 +139,7 @@ namespace NXOpen.UF
 
     public class UFPart
     {
-        static readonly string[] PointAttributes = { "coordinates", "startPoint", "endPoint", "annotationOrigin", "points" };
+        static readonly string[] PointAttributes = { "coordinates", "start", "end", "annotationOrigin", "points" };
 
         readonly Dictionary<IntPtr, List<XElement>> historyLists = new Dictionary<IntPtr, List<XElement>>();
         int lastList;
