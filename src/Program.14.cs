@@ -847,6 +847,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             //// Log entry format for NX client.
             var logEntryFormat = new Selmevex.Core.Framework.Logging.Formats.CoreLogEntryFormat();
             LoggingDocument.Instance.SetLogEntryFormat(logEntryFormat);
+            logger = LoggingDocument.Instance;
         }
 
         /// <summary>

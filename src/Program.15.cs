@@ -175,9 +175,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             // Pings every five minutes until the channel is null. If the channel is closed while
             // the thread sleeps, the next call throws; StopSessionRenewer aborts the thread first
             // to avoid this.
+            // Mono's channel can't take two calls at once, so the pings go on a channel of their own.
+            INXAdvancedFormatService renewerChannel = pipeFactory?.CreateChannel();
             while (true) {
                 if (clientChannel == null) break;
-                clientChannel.KeepSessionAlive();
+                renewerChannel.KeepSessionAlive();
                 Thread.Sleep(TimeSpan.FromMinutes(5.0));
             }
         }

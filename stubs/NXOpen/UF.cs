@@ -405,7 +405,7 @@ namespace NXOpen.UF
             double[] origin, double[] csysMatrix, double[,] transform)
         {
             var c = UFModel.Object<Component>(component);
-            partName = c.LoadedPart?.FilePath ?? c.Get("file");
+            partName = c.ComponentPart?.FilePath ?? c.Get("file");
             refsetName = c.ReferenceSet;
             instanceName = c.Name;
             double[] o = c.Has("origin") ? c.GetDoubles("origin") : new double[3];

@@ -1,0 +1,28 @@
+namespace Selmevex.Core.Framework.Formats
+{
+    using System.Runtime.Serialization;
+
+    /// <summary>
+    /// A PMI that has no id of its own, found through an annotation.
+    /// </summary>
+    [DataContract]
+    public class NXPmiWithMissingIdInfo
+    {
+        [DataMember]
+        private readonly uint annotationEntityId;
+
+        [DataMember]
+        private readonly int pmiIndex;
+
+        /// <summary>
+        /// A PMI without an id.
+        /// </summary>
+        /// <param name="annotationEntityId">The id of the annotation that shows the PMI.</param>
+        /// <param name="pmiIndex">The index of the PMI.</param>
+        public NXPmiWithMissingIdInfo(uint annotationEntityId, int pmiIndex)
+        {
+            this.annotationEntityId = annotationEntityId;
+            this.pmiIndex = pmiIndex;
+        }
+    }
+}
