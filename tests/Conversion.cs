@@ -33,8 +33,10 @@ namespace CoreNXOpenTranslator.Tests
         /// Converts a part from tests/parts (a file or a folder copied whole) in a new working
         /// folder, with import options as "Name = Value" lines and environment variables given as
         /// "NAME=value". A step can be left out by naming it in <paramref name="stopBefore"/>.
+        /// <paramref name="beforeStep"/>, when given, is called with each step's name and the working
+        /// folder before the step runs (in the conversion's AppDomain: a lambda that captures nothing).
         /// </summary>
-        public static Conversion Run(string part, string options = null, string[] environment = null, string stopBefore = null)
+        public static Conversion Run(string part, string options = null, string[] environment = null, string stopBefore = null, Action<string, string> beforeStep = null)
         {
             string root = AppDomain.CurrentDomain.BaseDirectory;
             string work = Path.Combine(root, "work", Path.GetFileNameWithoutExtension(part) + "_" + Guid.NewGuid().ToString("N").Substring(0, 8));
@@ -58,7 +60,7 @@ namespace CoreNXOpenTranslator.Tests
             try
             {
                 var conversion = (Conversion)domain.CreateInstanceAndUnwrap(typeof(Conversion).Assembly.FullName, typeof(Conversion).FullName);
-                conversion.Convert(Path.Combine(source, Path.GetFileName(partFile)), work, optionsFile, environment ?? new string[0], stopBefore);
+                conversion.Convert(Path.Combine(source, Path.GetFileName(partFile)), work, optionsFile, environment ?? new string[0], stopBefore, beforeStep);
                 return new Conversion { Succeeded = conversion.Succeeded, Log = conversion.Log, WorkFolder = work };
             }
             finally
@@ -102,7 +104,7 @@ namespace CoreNXOpenTranslator.Tests
 
         static void SetField(string name, object value) => typeof(Program).GetField(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public).SetValue(null, value);
 
-        void Convert(string partFile, string work, string optionsFile, string[] environment, string stopBefore)
+        void Convert(string partFile, string work, string optionsFile, string[] environment, string stopBefore, Action<string, string> beforeStep)
         {
             var output = new StringWriter();
             Console.SetOut(output);
@@ -130,7 +132,7 @@ namespace CoreNXOpenTranslator.Tests
                 }
 
                 Call("CloseAllParts");
-                Succeeded = Process(Path.GetFileName(partFile), work, channel, stopBefore);
+                Succeeded = Process(Path.GetFileName(partFile), work, channel, stopBefore, beforeStep);
             }
             catch (TargetInvocationException e)
             {
@@ -143,7 +145,7 @@ namespace CoreNXOpenTranslator.Tests
         }
 
         /// <summary>ProcessNXFile1953 from LoadNXFile on, then TranslateNXFileToJtExternal as Main calls it.</summary>
-        bool Process(string fileName, string work, CoreService channel, string stopBefore)
+        bool Process(string fileName, string work, CoreService channel, string stopBefore, Action<string, string> beforeStep)
         {
             var steps = new List<(string name, Func<bool> step)>();
             Part part = null;
@@ -191,6 +193,7 @@ namespace CoreNXOpenTranslator.Tests
                         return true;
                     }
 
+                    beforeStep?.Invoke(name, work);
                     if (!step())
                     {
                         return false;

@@ -1,6 +1,7 @@
 // Stand-in for NX's NXOpen.dll: the JT creator of the session's PvtransManager. Commit writes the
 // output file as a small text file naming what it holds: the displayed part's file, its components
-// and bodies, and the options that were set, one "name = value" line each.
+// and bodies, and the options that were set, one "name = value" line each. It throws NXException
+// when the output file is read-only.
 namespace NXOpen
 {
     using System.Collections.Generic;
@@ -67,9 +68,13 @@ namespace NXOpen
 
         public ListCreator NewLevel() => new ListCreator();
 
-        /// <summary>Writes OutputJtFile for the displayed part.</summary>
+        /// <summary>Writes OutputJtFile for the displayed part; a read-only OutputJtFile can't be written.</summary>
         public override NXObject Commit()
         {
+            if (File.Exists(OutputJtFile) && File.GetAttributes(OutputJtFile).HasFlag(FileAttributes.ReadOnly))
+            {
+                throw new NXException("The JT file " + OutputJtFile + " is read-only and can't be written");
+            }
             var part = Session.GetSession().Parts.Display;
             var lines = new List<string> { "part = " + part.FullPath };
             void Components(Component component)
