@@ -3,7 +3,8 @@ namespace Selmevex.Core.Framework.Formats
     using System.Runtime.Serialization;
 
     /// <summary>
-    /// A PMI that has no id of its own, found through an annotation.
+    /// A PMI that has no id of its own, found through an annotation. Two records are equal when
+    /// annotation id and PMI index are, so a list checked with Contains holds each record once.
     /// </summary>
     [DataContract]
     public class NXPmiWithMissingIdInfo
@@ -23,6 +24,21 @@ namespace Selmevex.Core.Framework.Formats
         {
             this.annotationEntityId = annotationEntityId;
             this.pmiIndex = pmiIndex;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is NXPmiWithMissingIdInfo other
+                && annotationEntityId == other.annotationEntityId
+                && pmiIndex == other.pmiIndex;
+        }
+
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                return ((int)annotationEntityId * 397) ^ pmiIndex;
+            }
         }
     }
 }
