@@ -877,6 +877,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 try
                 {
                     Process parentProcess = Process.GetProcessById(parentPid);
+                    parentProcess.Dispose(); // Mono finds an ended process alive through a handle left open
                 }
                 catch
                 {
