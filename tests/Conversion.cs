@@ -11,7 +11,17 @@ namespace CoreNXOpenTranslator.Tests
     using NXOpen.UF;
     using Selmevex.Core.Component.Cad.Implementation.Formats;
     using Selmevex.Core.Framework.Formats;
+    using Xunit;
     using CoreService = Selmevex.Core.Stub.CoreService;
+
+    /// <summary>
+    /// Tests that set an environment variable, which is the whole process's, run in this
+    /// collection: apart from the other tests (after them, not alongside).
+    /// </summary>
+    [CollectionDefinition(nameof(ProcessEnvironment), DisableParallelization = true)]
+    public class ProcessEnvironment
+    {
+    }
 
     /// <summary>
     /// Runs one conversion the way Main and ProcessNXFile1953 do, with the steps that follow NX's

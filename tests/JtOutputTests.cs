@@ -10,6 +10,7 @@ namespace CoreNXOpenTranslator.Tests
     /// external translator and the internal fallback. A part is made read-only in the working
     /// folder by a step hook, as the copy into the working folder clears that attribute.
     /// </summary>
+    [Collection(nameof(ProcessEnvironment))]
     public class JtOutputTests
     {
         [Theory]

@@ -278,15 +278,7 @@ namespace CoreNXOpenTranslator.Tests
         }
     }
 
-    /// <summary>
-    /// The switch is an environment variable, which is the whole process's: this runs apart from the
-    /// other tests (after them, not alongside) and clears it again.
-    /// </summary>
-    [CollectionDefinition(nameof(ProcessEnvironment), DisableParallelization = true)]
-    public class ProcessEnvironment
-    {
-    }
-
+    /// <summary>The switch is an environment variable: the test clears it again.</summary>
     [Collection(nameof(ProcessEnvironment))]
     public class SinglePartBottleneckTests
     {
