@@ -14,6 +14,8 @@
 // - A Component element is a child of the Part element (a top component) or of another Component
 //   element. Its file is loaded as the component's part (see PartCollection); displayName is the
 //   file's name without extension when not given; isFixed is false when not given.
+// - A component's attributes (GetUserAttributes, Get...Attribute) are its own, instance ones
+//   included, then those of its part.
 // - The part's root component stands for the part itself (it reads the Part element); its children
 //   are the part's top components. A component's children are its nested Component elements and
 //   the occurrences, in it, of the top components of its own part.

@@ -8,6 +8,7 @@
 //     <ModelingView layers="1 2" erased="10 11"/>   the layers a view shows (all visible layers of
 //                                              the part when not given) and the objects erased in it
 //     <Note view="30"/>                        an object that belongs to one view only
+//   A traceline and its shape curve show only in the views whose explosion="" is the traceline's.
 namespace NXOpen
 {
     using System.Collections.Generic;
@@ -102,15 +103,22 @@ namespace NXOpen
         internal IEnumerable<DisplayableObject> Dependents() => Home.Displayables().Where(o => o.DependentView == this);
 
         /// <summary>
-        /// What the view shows: objects on a layer it shows, not blanked, not erased in it, and not
-        /// belonging to another view.
+        /// What the view shows: objects on a layer it shows, not blanked, not erased in it, not
+        /// belonging to another view, and not tracelines (or their shapes) of another explosion.
         /// </summary>
         internal IEnumerable<DisplayableObject> Shown()
         {
             var layers = new HashSet<int>(ShownLayers());
             var erased = new HashSet<NXObject>(Erased());
             return Home.Displayables().Where(o => layers.Contains(o.LayerNumber) && !o.Blanked && !erased.Contains(o)
-                && (o.DependentView == null || o.DependentView == this));
+                && (o.DependentView == null || o.DependentView == this) && InExplosion(o));
+        }
+
+        /// <summary>Whether the object is no traceline or traceline shape, or one of this view's explosion.</summary>
+        bool InExplosion(DisplayableObject o)
+        {
+            var traceline = o as Traceline ?? Home.All<Traceline>().FirstOrDefault(t => t.Ref<Curve>("shape") == o);
+            return traceline == null || traceline.Ref<Assemblies.Explosion>("explosion") == Ref<Assemblies.Explosion>("explosion");
         }
     }
 }

@@ -463,8 +463,14 @@ namespace NXOpen
 
         IEnumerable<XElement> Attributes() => Data.Elements("Attribute");
 
+        /// <summary>The attributes the object answers: a component's own (instance ones too), then its part's.</summary>
+        IEnumerable<XElement> UserAttributes() =>
+            this is Component component && component.RootOf == null
+                ? Attributes().Concat(component.ComponentPart?.Data.Elements("Attribute") ?? Enumerable.Empty<XElement>())
+                : Attributes().Where(a => (string)a.Attribute("instance") != "true");
+
         XElement AttributeElement(string title) =>
-            Attributes().FirstOrDefault(a => (string)a.Attribute("title") == title && (string)a.Attribute("instance") != "true")
+            UserAttributes().FirstOrDefault(a => (string)a.Attribute("title") == title)
             ?? throw new NXException("Attribute " + title + " not found on " + this, 512008);
 
         static AttributeInformation Information(XElement attribute) => new AttributeInformation
@@ -473,8 +479,7 @@ namespace NXOpen
             Type = (AttributeType)Enum.Parse(typeof(AttributeType), (string)attribute.Attribute("type") ?? "String", true)
         };
 
-        public AttributeInformation[] GetUserAttributes() =>
-            Attributes().Where(a => (string)a.Attribute("instance") != "true").Select(Information).ToArray();
+        public AttributeInformation[] GetUserAttributes() => UserAttributes().Select(Information).ToArray();
 
         public AttributeInformation[] GetAttributeTitlesByType(AttributeType type) =>
             GetUserAttributes().Where(a => type == AttributeType.Any || a.Type == type).ToArray();
