@@ -92,10 +92,18 @@ namespace NXOpen.UF
             return Enumerable.Range(0, v.Length / 3).Select(i => Point(v, 3 * i)).ToArray();
         }
 
+        /// <summary>The ends of the lines an annotation draws (lines="", see UFCgm.cs), two a line.</summary>
+        internal static Point3d[] AnnotationLines(Annotation annotation)
+        {
+            var v = annotation.GetDoubles("lines");
+            return Enumerable.Range(0, v.Length / 3).Select(i => Point(v, 3 * i)).ToArray();
+        }
+
         /// <summary>
         /// The points that an object's geometry spans: the corners of its box="x0 y0 z0 x1 y1 z1"
         /// when it has one, else its own points (curve points, a point's coordinates, an
-        /// annotation's origin) and those of its child objects (a body's faces and edges).
+        /// annotation's origin and the ends of its lines) and those of its child objects (a body's
+        /// faces and edges).
         /// </summary>
         internal static IEnumerable<Point3d> Points(TaggedObject obj)
         {
@@ -108,7 +116,7 @@ namespace NXOpen.UF
             {
                 Curve curve => CurvePoints(curve),
                 NXOpen.Point point => new[] { point.Coordinates },
-                Annotation annotation => new[] { annotation.AnnotationOrigin },
+                Annotation annotation => new[] { annotation.AnnotationOrigin }.Concat(AnnotationLines(annotation)),
                 _ => Enumerable.Empty<Point3d>()
             };
             return own.Concat(obj.Kids<TaggedObject>().SelectMany(Points)).ToList();

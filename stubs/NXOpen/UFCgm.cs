@@ -7,6 +7,9 @@
 //   LINE x0 y0 x1 y1         a straight line (a curve is drawn as the lines between its points)
 //   TEXT x y <text>          a text (an annotation's text at its origin); "\n" in the text is a line
 //                            break and "\\" a backslash
+// An annotation is drawn as its text and as the straight lines it draws besides (a leader, a frame,
+// a table's grid), given in the part file as lines="x0 y0 z0 x1 y1 z1 ...": one LINE for each pair
+// of points.
 // Coordinates (invariant culture, part units) are view coordinates (see UFView.cs) measured from
 // the lower-left corner of the view's xy clip (from the view's centre when it has no clip). Other
 // objects are not drawn; text is written as text whatever the text mode and fonts. ImportCgm makes
@@ -105,8 +108,14 @@ namespace NXOpen.UF
                     var points = UFModel.CurvePoints(curve);
                     records.AddRange(points.Skip(1).Select((p, i) => "LINE " + At(points[i]) + " " + At(p)));
                 }
-                else if (obj is Annotation annotation && TextOf(annotation).Length > 0)
+                else if (obj is Annotation annotation)
                 {
+                    var lines = UFModel.AnnotationLines(annotation);
+                    records.AddRange(Enumerable.Range(0, lines.Length / 2).Select(i => "LINE " + At(lines[2 * i]) + " " + At(lines[2 * i + 1])));
+                    if (TextOf(annotation).Length == 0)
+                    {
+                        continue;
+                    }
                     string text = string.Join("\n", TextOf(annotation)).Replace("\\", "\\\\").Replace("\n", "\\n");
                     records.Add("TEXT " + At(annotation.AnnotationOrigin) + " " + text);
                 }
