@@ -41,7 +41,7 @@ namespace CoreNXOpenTranslator.Tests
         public AnnotationGroupTests(Bracket bracket) => this.bracket = bracket;
 
         static Conversion Convert(string part, string options = null) =>
-            Conversion.Run(part, options, new[] { "UGII_TMP_DIR=" + Path.GetTempPath() });
+            Conversion.Run(part, options);
 
         static string[] Words(XElement e, string attribute) => ((string)e.Attribute(attribute) ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 

@@ -119,6 +119,7 @@ namespace CoreNXOpenTranslator.Tests
             var output = new StringWriter();
             Console.SetOut(output);
             Environment.SetEnvironmentVariable("NX_FULL_VERSION", "V12.0.2.9");
+            Environment.SetEnvironmentVariable("UGII_TMP_DIR", Path.GetTempPath());
             foreach (string variable in environment)
             {
                 Environment.SetEnvironmentVariable(variable.Substring(0, variable.IndexOf('=')), variable.Substring(variable.IndexOf('=') + 1));

@@ -158,7 +158,7 @@ namespace CoreNXOpenTranslator.Tests
         [InlineData(null, new[] { "As Saved", "Entire Part", "Empty", "Use Model" })]
         [InlineData("Body; entire part", new[] { "BODY", "Entire Part", "As Saved", "Empty", "Use Model" })]
         [InlineData(";use MODEL;;As Saved ;", new[] { "Use Model", "As Saved", "Entire Part", "Empty" })]
-        public void ReferenceSetOrderPutsTheNamedSetsFirstAndTheMissingBaseOptionsAfter(string order, string[] expected)
+        public void ReferenceSetOrderPutsTheNamedSetsFirstAndTheMissingBaseOptionsAfter(string? order, string[] expected)
         {
             var result = (IEnumerable<string>)typeof(Program).GetMethod("GetReferenceSetsSearchOrder", Static).Invoke(null, new object[] { order });
 
