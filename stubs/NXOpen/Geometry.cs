@@ -158,19 +158,6 @@ namespace NXOpen
         }
     }
 
-    public partial class Spline
-    {
-        /// <summary>The points the spline passes through, in order.</summary>
-        internal Point3d[] Points
-        {
-            get
-            {
-                var v = GetDoubles("points");
-                return Enumerable.Range(0, v.Length / 3).Select(i => new Point3d(v[3 * i], v[3 * i + 1], v[3 * i + 2])).ToArray();
-            }
-        }
-    }
-
     public partial class Xform
     {
         public Point3d Origin => GetPoint("origin");

@@ -257,6 +257,13 @@ namespace NXOpen.Utilities
             return v.Length == 3 ? new Point3d(v[0], v[1], v[2]) : new Point3d(0, 0, 0);
         }
 
+        /// <summary>The points of a list of coordinates "x y z x y z ...".</summary>
+        internal Point3d[] GetPoints(string name)
+        {
+            var v = GetDoubles(name);
+            return Enumerable.Range(0, v.Length / 3).Select(i => new Point3d(v[3 * i], v[3 * i + 1], v[3 * i + 2])).ToArray();
+        }
+
         /// <summary>The object of the same part whose id the attribute holds, or null.</summary>
         internal T Ref<T>(string name) where T : TaggedObject => Refs<T>(name).FirstOrDefault();
 

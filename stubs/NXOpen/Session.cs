@@ -81,8 +81,9 @@ namespace NXOpen
         /// <summary>Removes every object made after the mark and puts back the values and children the elements had.</summary>
         internal void UndoTo(UndoState state)
         {
-            foreach (var obj in Registered.OfType<TaggedObject>().Where(o => (uint)o.Tag > state.TagCount && o.Home != null && o.Home.Objects.Contains(o)).ToList())
+            foreach (var obj in Registered.Where(o => (uint)o.Tag > state.TagCount && o.Home != null).ToList())
             {
+                // Removing an object removes its children too, so a child may be gone already.
                 if (obj.Home.Objects.Contains(obj))
                 {
                     obj.Home.Remove(obj);

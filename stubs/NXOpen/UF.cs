@@ -73,8 +73,6 @@ namespace NXOpen.UF
 
         internal static Point3d Point(double[] v, int at = 0) => new Point3d(v[at], v[at + 1], v[at + 2]);
 
-        internal static double[] Values(Matrix3x3 m) => new[] { m.Xx, m.Xy, m.Xz, m.Yx, m.Yy, m.Yz, m.Zx, m.Zy, m.Zz };
-
         /// <summary>p mapped by a placement: origin + scale * (x X + y Y + z Z), X Y Z the matrix rows.</summary>
         internal static Point3d Place(Point3d p, double[] matrix, double[] origin, double scale) => new Point3d(
             origin[0] + scale * (p.X * matrix[0] + p.Y * matrix[3] + p.Z * matrix[6]),
@@ -88,16 +86,11 @@ namespace NXOpen.UF
             {
                 return new[] { line.StartPoint, line.EndPoint };
             }
-            var v = curve.GetDoubles("points");
-            return Enumerable.Range(0, v.Length / 3).Select(i => Point(v, 3 * i)).ToArray();
+            return curve.GetPoints("points");
         }
 
         /// <summary>The ends of the lines an annotation draws (lines="", see UFCgm.cs), two a line.</summary>
-        internal static Point3d[] AnnotationLines(Annotation annotation)
-        {
-            var v = annotation.GetDoubles("lines");
-            return Enumerable.Range(0, v.Length / 3).Select(i => Point(v, 3 * i)).ToArray();
-        }
+        internal static Point3d[] AnnotationLines(Annotation annotation) => annotation.GetPoints("lines");
 
         /// <summary>
         /// The points that an object's geometry spans: the corners of its box="x0 y0 z0 x1 y1 z1"
@@ -354,7 +347,7 @@ namespace NXOpen.UF
         {
             var obj = UFModel.Object(objectTag);
             double[] values = obj is Annotation annotation && annotation.AnnotationPlane != null
-                ? UFModel.Values(annotation.AnnotationPlane.Orientation)
+                ? annotation.AnnotationPlane.Orientation.Values
                 : obj.Has("matrix") ? obj.GetDoubles("matrix") : null;
             matrix = values == null ? Tag.Null : UFModel.NewMatrix(values, obj.Home);
         }
@@ -417,7 +410,7 @@ namespace NXOpen.UF
             refsetName = c.ReferenceSet;
             instanceName = c.Name;
             double[] o = c.Has("origin") ? c.GetDoubles("origin") : new double[3];
-            double[] m = c.Has("matrix") ? c.GetDoubles("matrix") : new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1 };
+            double[] m = Matrix3x3.Of(c.GetDoubles("matrix")).Values;
             o.CopyTo(origin, 0);
             m.CopyTo(csysMatrix, 0);
             for (int row = 0; row < 3; row++)
