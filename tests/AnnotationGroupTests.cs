@@ -45,13 +45,9 @@ namespace CoreNXOpenTranslator.Tests
 
         static string[] Words(XElement e, string attribute) => ((string)e.Attribute(attribute) ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
-        /// <summary>The entries of a dictionary Core received: key and value.</summary>
-        static IEnumerable<(string key, XElement value)> Entries(XElement dictionary) =>
-            dictionary.Elements().Select(kv => (kv.Element("Key").Value, kv.Element("Value")));
-
         /// <summary>Custom names Core received: name to (id, type).</summary>
         static Dictionary<string, (string id, string type)> Names(Conversion run) =>
-            run.Data("AddCustomNames").SelectMany(Entries).ToDictionary(e => e.value.Element("nxCustomName").Value, e => (e.key, e.value.Element("nxEntityType").Value));
+            run.Data("AddCustomNames").SelectMany(Conversion.Entries).ToDictionary(e => e.Value.Element("nxCustomName").Value, e => (e.Key, e.Value.Element("nxEntityType").Value));
 
         /// <summary>Hide/show entries of a view: visible group id to the visible ids.</summary>
         static Dictionary<string, string[]> ViewGroups(Conversion run, string view) =>
@@ -109,12 +105,14 @@ namespace CoreNXOpenTranslator.Tests
         public void CompositePmisOfThePartHoldTheIdsOfEachConversionsNotesAndCurves()
         {
             var names = Names(bracket.Run);
-            var component = Entries(bracket.Run.Data("AddCompositePMIs").Single()).Single();
-            Assert.Equal(bracket.Id, component.key);
-            var composites = Entries(component.value).ToList();
-            Assert.Equal(new[] { "Table 90", "Table 93_0", "Table 93_1" }, composites.Select(c => c.key).OrderBy(k => k, StringComparer.Ordinal));
-            foreach (var (name, composite) in composites)
+            var component = Conversion.Entries(bracket.Run.Data("AddCompositePMIs").Single()).Single();
+            Assert.Equal(bracket.Id, component.Key);
+            var composites = Conversion.Entries(component.Value);
+            Assert.Equal(new[] { "Table 90", "Table 93_0", "Table 93_1" }, composites.Keys.OrderBy(k => k, StringComparer.Ordinal));
+            foreach (var entry in composites)
             {
+                string name = entry.Key;
+                var composite = entry.Value;
                 var members = names.Where(n => n.Key.StartsWith(name + "_", StringComparison.Ordinal) && n.Key.Count(ch => ch == '_') == name.Count(ch => ch == '_') + 1).ToList();
                 Assert.Equal(members.Where(m => m.Value.type == "kCurve").Select(m => m.Value.id), composite.Element("curveIds").Elements().Select(e => e.Value));
                 Assert.Equal(members.Where(m => m.Value.type == "kAnnotation").Select(m => m.Value.id), composite.Element("noteIds").Elements().Select(e => e.Value));
@@ -148,7 +146,7 @@ namespace CoreNXOpenTranslator.Tests
         {
             var run = Convert("annotations/bracket.prt", options);
             Assert.True(run.Succeeded);
-            Assert.Equal(composites, run.Data("AddCompositePMIs").SelectMany(Entries).Any(c => c.value.HasElements));
+            Assert.Equal(composites, run.Data("AddCompositePMIs").SelectMany(Conversion.Entries).Any(c => c.Value.HasElements));
             Assert.Equal(composites, Names(run).Keys.Any(n => n.StartsWith("Table ", StringComparison.Ordinal)));
             // Composite PMI starts the grouping even when supplemental geometry is out of scope.
             Assert.Equal(groups, run.Data("AddWireFrameGeometry").SelectMany(d => d.Descendants("entityId")).Any(e => e.Value == "22"));
@@ -196,9 +194,9 @@ namespace CoreNXOpenTranslator.Tests
             var run = Convert("annotations_cart/cart.prt");
             var table = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "parts", "annotations_cart", "cart.prt")).Root.Element("Table");
             var rows = table.Descendants("Row").Select(r => r.Elements("Cell").Select(c => (string)c.Attribute("text")).ToArray()).ToList();
-            var lists = Entries(run.Data("AddPartLists").Single()).Single();
-            Assert.Equal("1", lists.key);
-            var received = lists.value.Descendants("DocumentElement").Single().Elements("Table")
+            var lists = Conversion.Entries(run.Data("AddPartLists").Single()).Single();
+            Assert.Equal("1", lists.Key);
+            var received = lists.Value.Descendants("DocumentElement").Single().Elements("Table")
                 .Select(r => r.Elements().Select(c => (XmlConvert.DecodeName(c.Name.LocalName), c.Value)).ToArray()).ToList();
             Assert.Equal(rows.Skip(1).Select(r => rows[0].Zip(r, (h, v) => (h, v)).ToArray()), received);
         }

@@ -29,9 +29,6 @@ namespace CoreNXOpenTranslator.Tests
 
         static string Id(XElement element) => (string)element.Attribute("id");
 
-        static Dictionary<string, XElement> Map(XElement data) =>
-            data.Elements().ToDictionary(e => (string)e.Element("Key"), e => e.Element("Value"));
-
         static List<KeyValuePair<string, string>> Pairs(XElement value) =>
             value.Elements().Select(e => new KeyValuePair<string, string>((string)e.Element("Key"), (string)e.Element("Value"))).ToList();
 
@@ -106,7 +103,7 @@ namespace CoreNXOpenTranslator.Tests
         public void SendsTheAttributesOfComponentInstanceAndPartAndTheNonGeometricIds()
         {
             var source = PartFile("cart/cart.prt");
-            var sent = Map(cart.Full.Data("AddComponentAttributes").Single());
+            var sent = Conversion.Entries(cart.Full.Data("AddComponentAttributes").Single());
 
             foreach (var component in source.Elements("Component").Where(e => (string)e.Attribute("referenceSet") != "Empty"))
             {
@@ -131,7 +128,7 @@ namespace CoreNXOpenTranslator.Tests
             var header = rows.Single(r => (bool?)r.Attribute("header") == true).Elements("Cell").Select(cell => (string)cell.Attribute("text"));
             var body = rows.Where(r => r.Attribute("header") == null).Select(r => r.Elements("Cell").Select(cell => (string)cell.Attribute("text")));
 
-            var lists = Map(cart.Full.Data("AddPartLists").Single());
+            var lists = Conversion.Entries(cart.Full.Data("AddPartLists").Single());
             var sentRows = lists[Id(source)].Descendants("DocumentElement").Single().Elements().ToList();
             Assert.All(sentRows, r => Assert.Equal(header, r.Elements().Select(v => XmlConvert.DecodeName(v.Name.LocalName))));
             Assert.Equal(body, sentRows.Select(r => r.Elements().Select(v => (string)v)));
@@ -150,9 +147,9 @@ namespace CoreNXOpenTranslator.Tests
                 Assert.Equal(exploded ? new[] { shape } : new uint[0], Shown(cart.Full, Id(source), (string)view.Attribute("name"), "kCurve"));
             }
 
-            var curve = Map(cart.Full.Data("AddWireFrameGeometry").Single())[Id(source)].Elements().Single();
+            var curve = Conversion.Entries(cart.Full.Data("AddWireFrameGeometry").Single())[Id(source)].Elements().Single();
             Assert.Equal(shape, (uint)curve.Element("entityId"));
-            Assert.Equal(Rgb(source, (string)traceline.Attribute("color")), (string)Map(curve.Element("displayProperties"))["Color"]);
+            Assert.Equal(Rgb(source, (string)traceline.Attribute("color")), (string)Conversion.Entries(curve.Element("displayProperties"))["Color"]);
         }
 
         [Fact]
@@ -170,7 +167,7 @@ namespace CoreNXOpenTranslator.Tests
             }
 
             // both components' parts have a view TOP: the second one seen is renamed
-            var global = Map(cart.Full.Data("AddComponentIdToViewNameToGlobalViewNameMap").Single());
+            var global = Conversion.Entries(cart.Full.Data("AddComponentIdToViewNameToGlobalViewNameMap").Single());
             Assert.Equal(new[] { new KeyValuePair<string, string>("TOP", "TOP") }, Pairs(global["5"]));
             Assert.Equal(new[] { new KeyValuePair<string, string>("TOP", "TOP1") }, Pairs(global["6"]));
         }

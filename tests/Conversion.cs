@@ -100,6 +100,10 @@ namespace CoreNXOpenTranslator.Tests
             return calls;
         }
 
+        /// <summary>The entries of a dictionary Core received, by key.</summary>
+        public static Dictionary<string, XElement> Entries(XElement dictionary) =>
+            dictionary.Elements().ToDictionary(e => (string)e.Element("Key"), e => e.Element("Value"));
+
         /// <summary>The data of the calls of one operation.</summary>
         public List<XElement> Data(string operation) => Received().Where(c => c.operation == operation).Select(c => c.data).ToList();
 

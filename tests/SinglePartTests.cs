@@ -36,8 +36,6 @@ namespace CoreNXOpenTranslator.Tests
         /// <summary>The object of the part file with that id.</summary>
         static XElement Object(XElement inPart, int id) => inPart.Descendants().Single(e => (int?)e.Attribute("id") == id);
 
-        static Dictionary<string, XElement> Entries(XElement map) => map.Elements().ToDictionary(e => (string)e.Element("Key"), e => e.Element("Value"));
-
         static Dictionary<string, string> Pairs(XElement map) => map.Elements().ToDictionary(e => (string)e.Element("Key"), e => (string)e.Element("Value"));
 
         static string Ids(XElement list) => string.Join(" ", list.Elements().Select(e => e.Value));
@@ -72,7 +70,7 @@ namespace CoreNXOpenTranslator.Tests
             Assert.Equal(new[] { "10 kBody 10 @1" }, calls["UnNamed"]);
 
             // The unnamed view 32 is renamed to its global name in the part.
-            var map = Pairs(Entries(run.Data("AddComponentIdToViewNameToGlobalViewNameMap").Single())["1"]);
+            var map = Pairs(Conversion.Entries(run.Data("AddComponentIdToViewNameToGlobalViewNameMap").Single())["1"]);
             Assert.Equal(new Dictionary<string, string> { ["FRONT"] = "FRONT", ["TOP"] = "TOP", ["UnNamed"] = "UnNamed" }, map);
             Assert.Null(Object(part, 32).Attribute("name"));
             Assert.Equal("UnNamed", (string)Object(XElement.Load(Path.Combine(run.WorkFolder, "bracket.prt")), 32).Attribute("name"));
@@ -81,7 +79,7 @@ namespace CoreNXOpenTranslator.Tests
         [Fact]
         public void PmiAttributesOfEachKindReachCore()
         {
-            var pmis = Entries(run.Data("AddPmiAttributes").Single()).ToDictionary(e => e.Key, e => Pairs(e.Value));
+            var pmis = Conversion.Entries(run.Data("AddPmiAttributes").Single()).ToDictionary(e => e.Key, e => Pairs(e.Value));
             Assert.Equal(new[] { "41", "43", "45", "47", "49", "51", "53", "55", "56" }, pmis.Keys.OrderBy(k => k));
             Assert.Equal(("PmiNote", "1", "QA-7"), (pmis["41"]["pmiType"], pmis["41"]["index"], pmis["41"]["INSPECTOR"]));
             var tolerance = Object(part, 43).Element("Tolerance");
@@ -101,7 +99,7 @@ namespace CoreNXOpenTranslator.Tests
         [Fact]
         public void FirstValueWinsInThePmiAttributeTable()
         {
-            var pmis = Entries(run.Data("AddPmiAttributes").Single());
+            var pmis = Conversion.Entries(run.Data("AddPmiAttributes").Single());
             Assert.Equal(Object(part, 41).Element("Text").Value, Pairs(pmis["41"])["text"]);
             Assert.Equal("0", Pairs(pmis["47"])["lowerTolerance"]);
         }
@@ -121,14 +119,14 @@ namespace CoreNXOpenTranslator.Tests
             Assert.Contains("41 kFace 101 10 @1", expected);
             Assert.Subset(new HashSet<string>(received), new HashSet<string>(expected));
 
-            var missing = Entries(run.Data("AddMissingPmiIds").Single())["1"].Elements().Select(i => i.Element("annotationEntityId").Value + " " + i.Element("pmiIndex").Value);
+            var missing = Conversion.Entries(run.Data("AddMissingPmiIds").Single())["1"].Elements().Select(i => i.Element("annotationEntityId").Value + " " + i.Element("pmiIndex").Value);
             Assert.Equal(new[] { "51 " + (string)part.Elements("Pmi").Single(p => (string)p.Attribute("displayInstances") == "51").Attribute("index") }, missing);
         }
 
         [Fact]
         public void ChangedNamesReachCore()
         {
-            var custom = Entries(run.Data("AddCustomNames").Single()).ToDictionary(e => e.Key, e => e.Value.Element("nxCustomName").Value + " " + e.Value.Element("nxEntityType").Value);
+            var custom = Conversion.Entries(run.Data("AddCustomNames").Single()).ToDictionary(e => e.Key, e => e.Value.Element("nxCustomName").Value + " " + e.Value.Element("nxEntityType").Value);
             string Timestamp(int feature) => (string)Object(part, feature).Attribute("timestamp");
             Assert.Equal(new Dictionary<string, string>
             {
@@ -150,7 +148,7 @@ namespace CoreNXOpenTranslator.Tests
         public void WireFrameGeometryIsScaledByThePartsUnits()
         {
             Assert.Equal("Millimeters", (string)part.Attribute("units"));
-            var geometry = Entries(run.Data("AddWireFrameGeometry").Single())["1"].Elements().ToDictionary(g => int.Parse(g.Element("entityId").Value));
+            var geometry = Conversion.Entries(run.Data("AddWireFrameGeometry").Single())["1"].Elements().ToDictionary(g => int.Parse(g.Element("entityId").Value));
             Assert.Equal(new[] { 20, 21, 22, 23 }, geometry.Keys.OrderBy(k => k));
             var expected = new Dictionary<int, string> { [20] = "coordinates", [21] = "coordinates", [22] = "start end", [23] = "points" };
             foreach (var pair in expected)
@@ -170,7 +168,7 @@ namespace CoreNXOpenTranslator.Tests
         [Fact]
         public void ViewXYClipsAreScaledHalfWidthAndHeight()
         {
-            var clips = Entries(run.Data("AddViewXYClips").Single());
+            var clips = Conversion.Entries(run.Data("AddViewXYClips").Single());
             var views = part.Elements("ModelingView").ToList();
             Assert.Equal(views.Select(v => (string)v.Attribute("id")), clips.Keys);
             foreach (var view in views)
