@@ -11,9 +11,8 @@ namespace Selmevex.Core.Framework.Logging.Documents
     /// entry at or above the preferences' level with the entry format and writes it to the event
     /// log and to the log file.
     /// </summary>
-    public sealed class LoggingDocument : ILogger
+    public sealed class LoggingDocument : LevelLogger
     {
-        private LogLevel minimumLevel = LogLevel.Information;
         private LoggingApplicationType applicationType;
         private CoreEventLogConnector eventLogConnector;
         private CoreFileConnector fileLogConnector;
@@ -21,6 +20,7 @@ namespace Selmevex.Core.Framework.Logging.Documents
 
         private LoggingDocument()
         {
+            MinimumLevel = LogLevel.Information;
         }
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace Selmevex.Core.Framework.Logging.Documents
         /// </summary>
         public void SetPreferences(CorePreferences preferences)
         {
-            minimumLevel = preferences.MinimumLogLevel;
+            MinimumLevel = preferences.MinimumLogLevel;
         }
 
         /// <summary>
@@ -68,35 +68,14 @@ namespace Selmevex.Core.Framework.Logging.Documents
             this.logEntryFormat = logEntryFormat;
         }
 
-        public bool IsEnabled(LogLevel logLevel)
+        /// <summary>
+        /// Lays the entry out with the entry format and writes it to the event log and the log file.
+        /// </summary>
+        protected override void Write(LogLevel logLevel, string message)
         {
-            return logLevel != LogLevel.None && logLevel >= minimumLevel;
-        }
-
-        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
-        {
-            if (!IsEnabled(logLevel))
-            {
-                return;
-            }
-
-            string message = formatter(state, exception);
-            if (exception != null)
-            {
-                message += Environment.NewLine + exception;
-            }
-
             string entry = logEntryFormat.Format(DateTime.Now, logLevel, applicationType, message);
             eventLogConnector?.Write(entry);
             fileLogConnector?.Write(entry);
-        }
-
-        /// <summary>
-        /// Scopes add nothing to the entries.
-        /// </summary>
-        public IDisposable BeginScope<TState>(TState state)
-        {
-            return NoLoggingScope.Instance;
         }
     }
 }

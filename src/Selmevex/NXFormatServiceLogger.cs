@@ -10,10 +10,9 @@ namespace Selmevex.Core.Framework.Formats
     /// once it is closed, goes to the standard error stream instead, with the reason, so that
     /// logging never stops the program.
     /// </summary>
-    public class NXFormatServiceLogger : ILogger
+    public class NXFormatServiceLogger : LevelLogger
     {
         private readonly INXAdvancedFormatService channel;
-        private readonly LogLevel minimumLevel;
 
         /// <summary>
         /// A logger that sends to Core.
@@ -23,27 +22,14 @@ namespace Selmevex.Core.Framework.Formats
         public NXFormatServiceLogger(INXAdvancedFormatService channel, LogLevel minimumLevel)
         {
             this.channel = channel;
-            this.minimumLevel = minimumLevel;
+            MinimumLevel = minimumLevel;
         }
 
-        public bool IsEnabled(LogLevel logLevel)
+        /// <summary>
+        /// Sends the entry to Core.
+        /// </summary>
+        protected override void Write(LogLevel logLevel, string message)
         {
-            return logLevel != LogLevel.None && logLevel >= minimumLevel;
-        }
-
-        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
-        {
-            if (!IsEnabled(logLevel))
-            {
-                return;
-            }
-
-            string message = formatter(state, exception);
-            if (exception != null)
-            {
-                message += Environment.NewLine + exception;
-            }
-
             try
             {
                 channel.Log((int)logLevel, message);
@@ -52,14 +38,6 @@ namespace Selmevex.Core.Framework.Formats
             {
                 Console.Error.WriteLine(logLevel + ": " + message + " (not sent to Core: " + ex.Message + ")");
             }
-        }
-
-        /// <summary>
-        /// Scopes add nothing to the entries.
-        /// </summary>
-        public IDisposable BeginScope<TState>(TState state)
-        {
-            return NoLoggingScope.Instance;
         }
     }
 }
