@@ -502,10 +502,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 int point_count = 0;
 
                 bool doneSettingModlTolerances = false;
-                // There is no retry limit: every failure doubles both tolerances and asks again,
-                // so a chord height of 0.1 goes 0.2, 0.4, 0.8 until NX returns points. The doubled
-                // values stay local to this curve only.
-                while (!doneSettingModlTolerances)
+                // Every failure doubles both tolerances and asks again, so a chord height of 0.1
+                // goes 0.2, 0.4, 0.8 until NX returns points, or until the tolerance has grown to
+                // infinity and the curve is given up. The doubled values stay local to this curve.
+                while (!doneSettingModlTolerances && !double.IsInfinity(chordHeight))
                 {
                     // If NX fails for the requested tolerances, the tolerance
                     // settings are relaxed by a factor of 2 until the curve
@@ -527,8 +527,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     }
                 }
 
-                // When NX succeeds but returns no points, nothing is stored and the warning below
-                // is logged with the tolerance that was finally used.
+                // When NX returns no points or the curve was given up, nothing is stored and the
+                // warning below is logged with the tolerance that was finally used.
                 if (curve_data != null && point_count > 0)
                 {
                     // first aggregate the list of doubles into scaled values

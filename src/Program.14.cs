@@ -196,10 +196,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             {
                                 logger.Log(LogLevel.Warning, "Failure during read only part save : " + myReadOnlyWritePath);
                             }
-
-                            // now clear the read only flag by deleting the original and moving out first save
-                            File.Delete(childFullPath);
-                            File.Move(myReadOnlyWritePath, childFullPath);
+                            else
+                            {
+                                // now clear the read only flag by deleting the original and moving out first save
+                                File.Delete(childFullPath);
+                                File.Move(myReadOnlyWritePath, childFullPath);
+                            }
 
                             logger.Log(LogLevel.Debug, "next part");
                         }
@@ -707,7 +709,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 // The paths are quoted so that folders containing spaces reach the batch file as
                 // single arguments.
                 var args = "\"" + pvtransFile + "\" -noupdate -config=\"" + configFile + "\" -force_output_dir=\"" + jtFolderPath + "\" -honour_structure";
-                var process = new Process() { StartInfo = { CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, Arguments = args, UseShellExecute = true } };
+                using var process = new Process() { StartInfo = { CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, Arguments = args, UseShellExecute = true } };
                 process.StartInfo.FileName = nxPvtransPath + Path.DirectorySeparatorChar + "run_ugtopv.bat";
                 process.StartInfo.WorkingDirectory = jtFolderPath;
                 process.Start();
@@ -751,10 +753,15 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 nxTessList.Angular = importOptions.MeshAngleTolerance;
                 nxPvtrans.LodList.Append(nxTessList);
                 nxPvtrans.OutputJtFile = jtFile; // Set up the JT file name
-                nxPvtrans.Commit(); // Translate the JT file
-                // Destroy is called after Commit has written the file. An exception in Commit
-                // skips Destroy.
-                nxPvtrans.Destroy();
+                try
+                {
+                    nxPvtrans.Commit(); // Translate the JT file
+                }
+                finally
+                {
+                    // Destroy is called after Commit, also when Commit throws.
+                    nxPvtrans.Destroy();
+                }
 
                 bool isTranslationFileExisted = File.Exists(jtFile);
 

@@ -165,7 +165,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         // Thread is closed in finally clause near end of Main
         static void StartSessionRenewer() {
             // Create a thread used to keep server (Core) session alive.
-            sessionRenewer = new Thread(KeepServerSessionAlive);
+            sessionRenewer = new Thread(KeepServerSessionAlive) { IsBackground = true };
             sessionRenewer.Start();
         }
 
@@ -192,7 +192,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             try {
                 // Abort wakes the thread from Sleep. Join waits at most 5 seconds, so shutdown
                 // cannot hang on the thread. Any error is ignored, because the process is ending
-                // anyway.
+                // anyway: where Abort is unsupported, the thread is a background one and ends with
+                // the process.
                 sessionRenewer.Abort();
                 sessionRenewer.Join(5000);
             } catch {
@@ -203,7 +204,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         private static void StartProcessWatcher(string pid) {
             // if no pid passed as argument into Translator in Main(), skip process watcher
             if (pid == string.Empty) return;
-            processWatcher = new Thread(ListenForParentProcessExit);
+            processWatcher = new Thread(ListenForParentProcessExit) { IsBackground = true };
             // Cannot pass multiple arguments here, Windows limitation
             processWatcher.Start((int.Parse(pid, CultureInfo.InvariantCulture)));
         }

@@ -128,7 +128,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                         // line means it succeeded, and the body is shown only when
                                         // cutViewMaterialSide is true. The result tags are not
                                         // read, because the rollback in finally removes them.
-                                        ufSession.Modl.SubtractBodies(body1.Tag, body.Tag, out nCopies, out Tag[] resultCopies);
+                                        ufSession.Modl.SubtractBodies(body.Tag, body1.Tag, out nCopies, out Tag[] resultCopies);
                                         logger.Log(LogLevel.Debug, string.Format("{0} " + entityId + " since it is an uncut body of this view and subtract succeeded.", cutViewMaterialSide ? " Showing " : " Skipping "));
                                         return cutViewMaterialSide;
                                     }

@@ -161,7 +161,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             if (String.IsNullOrEmpty(viewName))
                             {
                                 // The continue still passes through finally, so the undo mark is
-                                // rolled back, but the builder is not destroyed on this path.
+                                // rolled back and the builder destroyed.
                                 continue;
                             }
 
@@ -171,8 +171,6 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             // cut feature for the same view is then skipped and the first value is
                             // kept.
                             tempMap.Add(viewName, hasMaterialOutsideLoop);
-
-                            mcb.Destroy();
                         }
                         catch (Exception e)
                         {
@@ -180,6 +178,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         }
                         finally
                         {
+                            mcb?.Destroy();
                             // A zero mark id means no mark was set, so there is nothing to undo or
                             // delete.
                             if (undoMark != 0)

@@ -16,8 +16,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         /// <summary>
         /// Collects per-view visibility for one part and records hide/show info for each view in
         /// viewNameToViewMap. It switches the session's display, work part and work view while it
-        /// runs, and puts the original part and view back at the end only when a work view could be
-        /// resolved.
+        /// runs, and puts the original part back at the end, and the original view when a work view
+        /// could be resolved.
         /// </summary>
         private static void AddPartViews(Part nxPart, Component nxComponent, Dictionary<string, NXOpen.ModelingView> viewNameToViewMap
             , Dictionary<string, HashSet<int>> viewNameToVisibleLayersMap, Dictionary<int, List<NXOpen.NXObject>> layerIdToNXObjectsMap)
@@ -84,9 +84,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     logger.Log(LogLevel.Debug, $"For cutview {cutView} hasMaterialOutsideLoop? " + (hasMaterialOutsideLoop ? "true" : "false"));
                 }
 
-                // Starts at -1, not 0, and is incremented once per shown object, so the logged
-                // count is one below the number shown; with three objects shown it reads 2.
-                int visibleObjectCount = -1;
+                // Incremented once per shown object, so the logged count is the number shown.
+                int visibleObjectCount = 0;
                 try
                 {
                     HashSet<NXOpen.DisplayableObject> displayableBodies = new HashSet<NXOpen.DisplayableObject>();
@@ -418,12 +417,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 }
             }
 
-            // If no work view was captured, the original part is not restored, and nxPart stays as
-            // the display and work part.
+            // The original part is restored; the original view only when a work view was captured.
+            nxSession.Parts.SetDisplay(originalWorkPart, true, true, out PartLoadStatus originalPartLoadStatus);
+            nxSession.Parts.SetWork(originalWorkPart);
             if (originalView is not null)
             {
-                nxSession.Parts.SetDisplay(originalWorkPart, true, true, out PartLoadStatus originalPartLoadStatus);
-                nxSession.Parts.SetWork(originalWorkPart);
                 //change to work part may reload original views, so reset resource for original view
                 layout1 = nxSession.Parts.Work.Layouts.FindObject("L1");
                 layout1.ReplaceView(originalView, 0, 0, false);

@@ -11,9 +11,10 @@ namespace CoreNXOpenTranslator.Tests
 
     /// <summary>
     /// Cut views on parts/cutviews/sections.prt (inches): SECTION A (id 50) cuts BLOCK 10 into
-    /// BLOCK_CUT_A 100 and PIN 20 into PIN_CUT_A 110, whose feature SECTION_A(4) is suppressed;
-    /// SECTION B (id 51) cuts BLOCK into BLOCK_CUT_B 120. Note 61 is on face 11 and PIN's face 21
-    /// in SECTION A, note 63 on face 12 in SECTION B and TOP, note 65 on face 11 in TOP.
+    /// BLOCK_CUT_A 100, PIN 20 into PIN_CUT_A 110 and PEG 25 into PEG_CUT_A 130, whose feature
+    /// SECTION_A(4) is suppressed; SECTION B (id 51) cuts BLOCK into BLOCK_CUT_B 120. Note 61 is on
+    /// face 11 and PIN's face 21 in SECTION A, note 63 on face 12 in SECTION B and TOP, note 65 on
+    /// face 11 in TOP.
     /// </summary>
     public class CutViewTests : IClassFixture<CutViewTests.Sections>
     {
@@ -72,10 +73,12 @@ namespace CoreNXOpenTranslator.Tests
             Assert.Equal(new uint[] { 11 }, associations[65]);
 
             // SECTION A's master cut has its material outside the loop: PIN, whose cut failed
-            // (suppressed), is shown once the subtraction of TOOL_A succeeds; BLOCK gives way to its cut.
+            // (suppressed), is shown once the subtraction of TOOL_A from it succeeds; PEG, wholly in
+            // TOOL_A, is not; BLOCK gives way to its cut.
             var shown = run.Received().Single(c => c.operation == "AddArrayOfHideShowStatesForViews" && c.arguments.Contains("globalViewName = SECTION A"))
                 .data.Elements("NXViewHideShowInfo").Select(e => (uint)e.Element("entityId")).ToList();
             Assert.Contains(20u, shown);
+            Assert.DoesNotContain(25u, shown);
             Assert.Contains(100u, shown);
             Assert.DoesNotContain(10u, shown);
         }

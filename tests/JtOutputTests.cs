@@ -46,6 +46,26 @@ namespace CoreNXOpenTranslator.Tests
         }
 
         [Fact]
+        public void ReadOnlyPartWhoseCopyCannotBeWrittenIsKeptAndTranslatedInternally()
+        {
+            var conversion = Conversion.Run("jt/plate.prt", beforeStep: (step, work) =>
+            {
+                if (step == "LoadNXFile")
+                {
+                    // A folder where the copy would go, so the save into ReadOnly/ fails.
+                    Directory.CreateDirectory(Path.Combine(work, "ReadOnly", "plate.prt"));
+                    File.SetAttributes(Path.Combine(work, "plate.prt"), FileAttributes.ReadOnly);
+                }
+            });
+
+            string part = Path.Combine(conversion.WorkFolder, "plate.prt");
+            Assert.True(conversion.Succeeded, conversion.Log);
+            Assert.Contains("Failure during read only part save", conversion.Log);
+            Assert.Equal("PL-200", XDocument.Load(part).Root.Elements("Attribute").Single(a => (string)a.Attribute("title") == "PART_NUMBER").Attribute("value").Value);
+            Assert.Contains("part = " + part, File.ReadAllLines(Path.Combine(conversion.WorkFolder, "plate.jt")));
+        }
+
+        [Fact]
         public void ExternalTranslatorWritesJtOfThePartWithTheConfig()
         {
             var conversion = Conversion.Run("jt/plate.prt");

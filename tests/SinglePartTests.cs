@@ -6,6 +6,7 @@ namespace CoreNXOpenTranslator.Tests
     using System.IO;
     using System.Linq;
     using System.Reflection;
+    using System.Threading.Tasks;
     using System.Xml.Linq;
     using NXOpen;
     using NXOpen.UF;
@@ -163,6 +164,18 @@ namespace CoreNXOpenTranslator.Tests
             Assert.Equal(red.Attribute("rgb").Value, Pairs(geometry[20].Element("displayProperties"))["Color"]);
             var line = Pairs(geometry[22].Element("displayProperties"));
             Assert.Equal(("Dashed", "Thin"), (line["LineFont"], line["LineWidth"]));
+        }
+
+        /// <summary>A spline that NX can't facet at any tolerance is given up; the other curve still goes out.</summary>
+        [Fact]
+        public void CurveThatCannotBeFacetedIsGivenUp()
+        {
+            var conversion = Task.Run(() => Conversion.Run("curves/wire.prt"));
+            Assert.True(conversion.Wait(TimeSpan.FromMinutes(2)), "the conversion hangs");
+            Assert.True(conversion.Result.Succeeded, conversion.Result.Log);
+            var geometry = Conversion.Entries(conversion.Result.Data("AddWireFrameGeometry").Single())["1"].Elements();
+            Assert.Equal(new[] { "20" }, geometry.Select(g => g.Element("entityId").Value));
+            Assert.Contains("No tessellation data for curve", conversion.Result.Log);
         }
 
         [Fact]

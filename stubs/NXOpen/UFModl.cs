@@ -32,10 +32,17 @@ namespace NXOpen.UF
             box[5] = points.Max(p => p.Z);
         }
 
-        /// <summary>The curve's points as x y z triples (see the file's comment); the tolerances are not used.</summary>
+        /// <summary>
+        /// The curve's points as x y z triples (see the file's comment); the tolerances are not used.
+        /// A degenerate curve, whose points are all one point, can't be faceted: NX's error.
+        /// </summary>
         public void AskCurvePoints(Tag curve, double chordTolerance, double angleTolerance, double stepTolerance, out int numPoints, out double[] points)
         {
             var list = UFModel.CurvePoints(UFModel.Object<Curve>(curve));
+            if (list.Distinct().Count() < 2)
+            {
+                throw new NXException("Curve " + (uint)curve + " is degenerate");
+            }
             numPoints = list.Length;
             points = list.SelectMany(UFModel.Row).ToArray();
         }
@@ -47,7 +54,8 @@ namespace NXOpen.UF
         /// <summary>
         /// Subtracts the tool from the target: when their boxes overlap, the result is one new body
         /// in the target's part (a copy of the target); when they don't, NX's error 670030 (the
-        /// target lies outside the tool).
+        /// target lies outside the tool); when the tool's box holds the target's, an error (nothing
+        /// would be left).
         /// </summary>
         public void SubtractBodies(Tag target, Tag tool, out int numResults, out Tag[] results)
         {
@@ -58,6 +66,10 @@ namespace NXOpen.UF
             if (Enumerable.Range(0, 3).Any(i => a[i] > b[i + 3] || b[i] > a[i + 3]))
             {
                 throw new NXException("Target body is outside of tool body", 670030);
+            }
+            if (Enumerable.Range(0, 3).All(i => b[i] <= a[i] && a[i + 3] <= b[i + 3]))
+            {
+                throw new NXException("Tool body holds the whole target body");
             }
             var copy = new XElement(targetBody.Data);
             copy.DescendantsAndSelf().Attributes("id").Remove();
