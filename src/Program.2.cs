@@ -65,7 +65,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 catch
                 {
                     // With no modeling work view, viewToAssign and workModelingView both stay
-                    // null, and the later workModelingView.Tag check throws instead of returning.
+                    // null: the view comes from the annotation, or the workModelingView check
+                    // below returns.
                     viewToAssign = null;
                 }
                 // set defaults
@@ -127,9 +128,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                 viewList.Add(viewNameToViewMap[viewNameToPromoteAnnotation]);
                                 views = viewList.ToArray();
                             }
-                            // The cast throws when the first view is not a ModelingView, and also
-                            // when GetViews returns an empty array.
-                            workView = (ModelingView)views[0];
+                            // The cast throws when the first view is not a ModelingView; with no
+                            // views the default work view stays.
+                            if (views.Length > 0)
+                            {
+                                workView = (ModelingView)views[0];
+                            }
                         }
                     }
                     else
@@ -143,17 +147,16 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         ufSession.View.AskViewDependentStatus(annotationTag, out dependsOnView, out dependentViewName);
                         // If we have a separate affiliation view, retrieve it so we can create the right CSys for linesAndText importing
                         if (dependsOnView == 1
-                            && !((NXObject)workModelingView).Name.Equals(dependentViewName))
+                            && ((NXObject)workModelingView)?.Name != dependentViewName)
                         {
                             // add the referenced view to make these results appear in its map
                             var viewsList = new List<View>();
                             View referencedView = null;
                             foreach (KeyValuePair<string, ModelingView> viewNameAndView in viewNameToViewMap)
                             {
-                                // Matched with Contains rather than equality, so the first map key
-                                // holding the name wins, and the result depends on the
-                                // dictionary's enumeration order.
-                                if (viewNameAndView.Key.Contains(dependentViewName))
+                                // Matched by the view's own name, since the map key is its
+                                // global name.
+                                if (viewNameAndView.Value.Name == dependentViewName)
                                 {
                                     referencedView = viewNameAndView.Value;
                                     break;
@@ -321,10 +324,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 ufSession.Csys.SetWcs(importCsys);
 
                 ufSession.View.AskWorkView(out Tag workViewTag);
-                // AssignWorkView was meant to make workModelingView the session work view; if the
-                // tags differ, the export would draw the wrong view, so the changes are rolled
-                // back here.
-                if (workModelingView.Tag != workViewTag)
+                // AssignWorkView was meant to make workModelingView the session work view; if there
+                // is none or the tags differ, the export would draw the wrong view, so the changes
+                // are rolled back here.
+                if (workModelingView?.Tag != workViewTag)
                 {
                     logger.Log(LogLevel.Warning, $"failed to retrieve a valid workView ---> conversion is impossible for {annotation}");
                     ufSession.Undo.UndoToMark(startMark, "convertToLinesAndText");
@@ -495,10 +498,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             {
                                 if (!cadIdToVisibleViewNamesMap.TryGetValue((supplementalAnnotationNxEntityId, NXEntityType.Note), out var viewListInMap))
                                 {
-                                    // The same list instance is shared by this entry and by every
-                                    // member entry added below, so a later merge into it changes
-                                    // all of them.
-                                    cadIdToVisibleViewNamesMap.Add((supplementalAnnotationNxEntityId, NXEntityType.Note), viewsContainingAnnotation);
+                                    // A copy, so a later merge into it leaves the member entries
+                                    // added below unchanged.
+                                    cadIdToVisibleViewNamesMap.Add((supplementalAnnotationNxEntityId, NXEntityType.Note), new List<string>(viewsContainingAnnotation));
                                 }
                                 else
                                 {
@@ -578,29 +580,28 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                             logger.Log(LogLevel.Debug, $"annotation: {annotation} consisted of {noteCount} notes and {curveCount} curves");
                         }
-                        // The temporary part file is removed only on the success path; when the
-                        // import throws, the catch returns and leaves both temporary files in
-                        // place.
                         System.IO.File.Delete(tempPrtPath);
                     }
                     catch (Exception ex)
                     {
                         logger.Log(LogLevel.Error, $"failure importing lines and Text from CGM file: {ex.Message}");
-                        // Rolls back the partial import. The start mark was already undone after
-                        // export, so here it is only deleted.
+                        // Rolls back the partial import (the start mark was already undone and
+                        // deleted after export), then cleans up below like the success path.
                         ufSession.Undo.UndoToMark(importMark, "importLinesAndText");
                         ufSession.Undo.DeleteMark(importMark, "importLinesAndText");
-                        ufSession.Undo.DeleteMark(startMark, "convertToLinesAndText");
-                        return importedLinesAndText;
+                        System.IO.File.Delete(tempPrtPath);
                     }
                 }
                 // Clean up
                 System.IO.File.Delete(tempCgmPath);
                 logger.Log(LogLevel.Trace, "deleted tempCgmPath and ConvertToLinesAndText mark");
                 
-                // Puts the original work view back; viewToAssign can be null when the work view
-                // was not a modeling view.
-                AssignWorkView(viewToAssign, ref workModelingView, ref workPart, ref initialWorkLayout);
+                // Puts the original work view back; viewToAssign is null when the work view was not
+                // a modeling view.
+                if (viewToAssign != null)
+                {
+                    AssignWorkView(viewToAssign, ref workModelingView, ref workPart, ref initialWorkLayout);
+                }
                 // restore visibilities, layer visibility statuses were saved at method entry
                 RestoreLayerStatuses(originalWorkLayer, isVisibleLayerStatus);
                 workModelingView.Regenerate();

@@ -188,11 +188,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             int majV, minV;
 
             ufSession.Part.AskNthHistory(modNode, index, out program, out ufVersion, out date, out majV, out minV);
+            // The history list from CreateHistoryList is released before the parsing below, which
+            // can throw.
+            ufSession.Part.ClearHistoryList(modNode);
             logger.LogInformation("programString: '" + program + "'");
             double version = GetNXVersionNumberFromProgramString(program);
-            // The history list is created by the UF call above and must be released here; an
-            // exception from the parsing above leaves it uncleared.
-            ufSession.Part.ClearHistoryList(modNode);
             return version;
         }
 
@@ -206,6 +206,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             if (!cadIdToVisibleViewNamesMap.TryGetValue((annotationEntityId, NXEntityType.Annotation), out var visibleViews))
             {
                 visibleViews = new List<string>();
+                cadIdToVisibleViewNamesMap.Add((annotationEntityId, NXEntityType.Annotation), visibleViews);
             }
             if (!visibleViews.Contains(viewName))
             {

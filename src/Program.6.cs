@@ -249,6 +249,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     var baseDatumEntityId = GetEntityId(baseDatum);
                     if (!knownPMIAssociations.Contains(baseDatumEntityId))
                     {
+                        knownPMIAssociations.Add(baseDatumEntityId);
                         AddPmiAssociation(nxPart, componentId, fcfId, baseDatum);
                     }
                 }
@@ -263,6 +264,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     var datumTargetEntityId = GetEntityId(datumTarget);
                     if (!knownPMIAssociations.Contains(datumTargetEntityId))
                     {
+                        knownPMIAssociations.Add(datumTargetEntityId);
                         AddPmiAssociation(nxPart, componentId, fcfId, datumTarget);
                     }
                 }
@@ -520,6 +522,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                             }
                                         }
                                     }
+                                    fcfBuilder.Destroy();
                                 }
                             }
                         }

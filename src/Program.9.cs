@@ -70,9 +70,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 if (GetNXEntityType(datumCsys) == NXEntityType.CSYS)
                 {
                     // The readable name is always rebuilt from the feature timestamp, for example
-                    // timestamp 14 gives "Csys(14)", replacing any name the user gave it.
+                    // timestamp 14 gives "Csys(14)", in place of any name the user gave it.
                     string currentName = "Csys(" + datumCsys.Timestamp.ToString() + ")";
-                    datumCsys.SetName(currentName);
                     uint entityId = GetEntityId(datumCsys);
                     RecordOriginalName(datumCsys, entityId);
                     string parkName = "Csys ANARKID-" + entityId.ToString();
@@ -96,8 +95,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     else
                     {
                         cadIdToCustomNamesMap.Add(entityId, newSelmevexName);
-                        // The temporary name is set only on the first visit, after the readable
-                        // name is stored, so the readable name is never lost.
+                        // The names are set only on the first visit, after the original and the
+                        // readable name are stored, so neither is lost.
+                        datumCsys.SetName(currentName);
                         datumCsys.SetName(parkName);
                     }
                 }

@@ -410,6 +410,13 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         {
             using (logger.BeginScope("inside GetNXEntityIdFromCompositeAnnotationName attempting to unpack " + compositeName))
             {
+                // A name in the formats above is cut to the part before its last three separators,
+                // less a leading entity type ("face238295" gives "238295").
+                string[] parts = compositeName.Split(new[] { selmevexNameSeparator }, StringSplitOptions.None);
+                if (parts.Length > 3)
+                {
+                    compositeName = new string(parts[parts.Length - 4].Trim().SkipWhile(char.IsLetter).ToArray());
+                }
                 // The id is taken from after the last space up to the last underscore. If there is
                 // no underscore after that space, it runs to the end. For example, "PMIGroup: 42"
                 // gives "42", which is 42.

@@ -384,7 +384,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
         /// <summary>
         /// Each builder-based reader below creates an NX Open builder only to read values from it.
-        /// None is committed, and no builder is destroyed here.
+        /// None is committed.
         /// </summary>
         private static void AddGovernmentSecurityInformation(GovernmentSecurityInformation governmentSecurityInformation, PmiManager pmiManager)
         {
@@ -392,6 +392,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             GovernmentSecurityInformationBuilder governmentSecurityInformationBuilder = pmiManager.PmiAttributes.CreateGovernmentSecurityInformationBuilder(governmentSecurityInformation);
             AddKeyValuePairToDictionary(pmiId, "text", governmentSecurityInformationBuilder.GetStringText());
             AddKeyValuePairToDictionary(pmiId, "identifier", governmentSecurityInformationBuilder.Identifier);
+            governmentSecurityInformationBuilder.Destroy();
         }
 
         private static void AddExportControl(ExportControl exportControl, PmiManager pmiManager)
@@ -439,6 +440,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             AddKeyValuePairToDictionary(pmiId, "openField", processSpecificationBuilder.GetOpenField());
             AddKeyValuePairToDictionary(pmiId, "identifier", processSpecificationBuilder.Identifier);
             AddKeyValuePairToDictionary(pmiId, "revision", processSpecificationBuilder.Revision);
+            processSpecificationBuilder.Destroy();
         }
 
         private static void AddEnterpriseIdentification(EnterpriseIdentification enterpriseIdentification, PmiManager pmiManager)
@@ -460,6 +462,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             AddKeyValuePairToDictionary(pmiId, "itemNameModifier", partIdentificationBuilder.ItemNameModifier);
             AddKeyValuePairToDictionary(pmiId, "partIdentifier", partIdentificationBuilder.PartIdentifier);
             AddKeyValuePairToDictionary(pmiId, "revision", partIdentificationBuilder.Revision);
+            partIdentificationBuilder.Destroy();
         }
         /// <summary>
         /// Adds balloon note fields and, when the name carries the ANARKID- marker, a Title entry
@@ -485,9 +488,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             // title starts as the object name. The builder's Title replaces it only when that
             // Title is non-empty.
             string title = name;
+            BalloonNoteBuilder balloonNoteBuilder = null;
             try
             {
-                BalloonNoteBuilder balloonNoteBuilder = pmiManager.PmiAttributes.CreateBalloonNoteBuilder(balloonNote);
+                balloonNoteBuilder = pmiManager.PmiAttributes.CreateBalloonNoteBuilder(balloonNote);
                 AddKeyValuePairToDictionary(pmiId, "balloonText", balloonNoteBuilder.BalloonText);
                 AddKeyValuePairToDictionary(pmiId, "category", balloonNoteBuilder.Category);
                 AddKeyValuePairToDictionary(pmiId, "text", balloonNoteBuilder.GetText());
@@ -510,6 +514,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             }
             finally
             {
+                balloonNoteBuilder?.Destroy();
                 // if has ANARKID reset the Title to original name with anarkid
                 if (!string.IsNullOrEmpty(title) && title.Contains("ANARKID-"))
                 {
@@ -549,6 +554,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 AddKeyValuePairToDictionary(pmiId, "finish", Enum.GetName(typeof(SurfaceFinishBuilder.FinishType), surfaceFinishBuilder.Finish));
                 AddKeyValuePairToDictionary(pmiId, "lowerTolerance", surfaceFinishBuilder.LowerTolerance);
                 AddKeyValuePairToDictionary(pmiId, "standard", Enum.GetName(typeof(SurfaceFinishBuilder.StandardType), surfaceFinishBuilder.Standard));
+                surfaceFinishBuilder.Destroy();
             }
             catch
             {
@@ -596,6 +602,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 AddKeyValuePairToDictionary(pmiId, "text", generalNoteBuilder.GetText());
                 AddKeyValuePairToDictionary(pmiId, "identifier", generalNoteBuilder.Identifier);
                 AddKeyValuePairToDictionary(pmiId, "revision", generalNoteBuilder.Revision);
+                generalNoteBuilder.Destroy();
             }
             catch (Exception ex)
             {
@@ -630,6 +637,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 AddKeyValuePairToDictionary(pmiId, "nomenclature", materialSpecificationBuilder.GetNomenclature());
                 AddKeyValuePairToDictionary(pmiId, "revision", materialSpecificationBuilder.Revision);
                 AddKeyValuePairToDictionary(pmiId, "materialProperties", materialSpecificationBuilder.GetMaterialProperties());
+                materialSpecificationBuilder.Destroy();
             }
             catch (Exception ex)
             {

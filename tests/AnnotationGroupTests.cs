@@ -5,6 +5,7 @@ namespace CoreNXOpenTranslator.Tests
     using System.Globalization;
     using System.IO;
     using System.Linq;
+    using System.Text.RegularExpressions;
     using System.Xml;
     using System.Xml.Linq;
     using Xunit;
@@ -12,7 +13,8 @@ namespace CoreNXOpenTranslator.Tests
     /// <summary>
     /// Issue 6: annotations to lines and text, tabular notes, composite PMI, supplemental geometry
     /// groups, flat patterns, datums and datum targets, part lists; on tests/parts/annotations
-    /// (the single-part sample extended) and tests/parts/annotations_cart (the assembly sample).
+    /// (the single-part sample extended), tests/parts/annotations_cart (the assembly sample) and the
+    /// small parts of tests/parts/tables.
     /// </summary>
     public class AnnotationGroupTests : IClassFixture<AnnotationGroupTests.Bracket>
     {
@@ -178,6 +180,31 @@ namespace CoreNXOpenTranslator.Tests
             Assert.Contains(("59", "kAnnotation", "57"), all);
             Assert.Contains(("59", "kPoint", (string)bracket.Part["57"].Attribute("associatedObjects")), all);
             Assert.Contains(("57", "kPoint", (string)bracket.Part["59"].Attribute("associatedObjects")), all);
+        }
+
+        /// <summary>Each frame's link to a datum or target of one of its letters is added once, though every view holds them.</summary>
+        [Fact]
+        public void EachDatumOfAFrameIsAssociatedOnce()
+        {
+            var added = Regex.Matches(bracket.Run.Log, @"between PMI (45|117) and \(\w+ \d+ = (\d+)\) which is another Annotation")
+                .Cast<Match>().Select(m => m.Groups[1].Value + " " + m.Groups[2].Value).ToList();
+            Assert.Equal(new[] { "117 55", "45 53", "45 55", "45 57", "45 59" }, added.OrderBy(a => a, StringComparer.Ordinal));
+        }
+
+        /// <summary>
+        /// Each section of a table is converted when the part's work view is not a modeling view
+        /// (sheet.prt: a note with a plane and a note of one view) and when its note has a plane but
+        /// reports no views (plate.prt).
+        /// </summary>
+        [Theory]
+        [InlineData("tables/sheet.prt", "Table 20_0,Table 20_1")]
+        [InlineData("tables/plate.prt", "Table 20")]
+        public void TableSectionsAreConvertedWhateverTheViews(string part, string composites)
+        {
+            var run = Convert(part);
+            Assert.True(run.Succeeded);
+            var component = Conversion.Entries(run.Data("AddCompositePMIs").Single()).Single();
+            Assert.Equal(composites.Split(','), Conversion.Entries(component.Value).Keys.OrderBy(k => k, StringComparer.Ordinal));
         }
 
         [Fact]

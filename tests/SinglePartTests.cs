@@ -16,8 +16,8 @@ namespace CoreNXOpenTranslator.Tests
 
     /// <summary>
     /// Issue 4: what reaches Core when a single part is converted (tests/parts/single/bracket.prt,
-    /// the sample with a colour palette, a Parasolid id, PMI attributes and a drafting note added),
-    /// and the rules the jobs rest on.
+    /// the sample with a colour palette, a Parasolid id, PMI attributes, a drafting note and a named
+    /// datum coordinate system added), and the rules the jobs rest on.
     /// </summary>
     public class SinglePartTests : IClassFixture<SinglePartTests.Bracket>
     {
@@ -136,11 +136,13 @@ namespace CoreNXOpenTranslator.Tests
                 ["64"] = "PIVOT kAxis"
             }, custom);
 
-            // A datum, a tolerance display instance, a drafting note and an unnamed PMI display instance.
+            // A datum, a tolerance display instance, a drafting note, an unnamed PMI display instance
+            // and a datum coordinate system named by its user.
             var original = Pairs(run.Data("AddEntityIdToOriginalName").Single());
-            Assert.Equal(("PIVOT", "LENGTH", "FRONT_NOTE", "NOTE1"), (original["64"], original["43"], original["56"], original["41"]));
+            Assert.Equal(("PIVOT", "LENGTH", "FRONT_NOTE", "NOTE1", "ORIGIN"), (original["64"], original["43"], original["56"], original["41"], original["60"]));
             var saved = XElement.Load(Path.Combine(run.WorkFolder, "bracket.prt"));
-            Assert.Equal(("Axis ANARKID-64", "ANARKID-43", "ANARKID-56"), ((string)Object(saved, 64).Attribute("name"), (string)Object(saved, 43).Attribute("name"), (string)Object(saved, 56).Attribute("name")));
+            Assert.Equal(("Axis ANARKID-64", "ANARKID-43", "ANARKID-56", "Csys ANARKID-60"), ((string)Object(saved, 64).Attribute("name"), (string)Object(saved, 43).Attribute("name"),
+                (string)Object(saved, 56).Attribute("name"), (string)Object(saved, 60).Attribute("name")));
         }
 
         /// <summary>Points, the line and the arc, in metres from the part's millimetres, with their palette colour, font and width.</summary>
@@ -223,6 +225,21 @@ namespace CoreNXOpenTranslator.Tests
             Assert.Equal(kind.ToString("D"), Rules.Results.Value["kind " + id]);
         }
 
+        /// <summary>Composite names in the forms GetNXEntityIdFromCompositeAnnotationName documents, and a table section's name.</summary>
+        static readonly Dictionary<string, string> compositeNames = new Dictionary<string, string>
+        {
+            ["Model.SchWorksMdlTmpBUILDSPEC.CompositePMIGroup: 238295 __*--*__ 41 __*--*__ 0 __*--*__ ANNSET-1 dup1 dup1"] = "238295",
+            ["Drawing view1 2DV1 DRAWING5_VIEW1 __*--*__ face238295 __*--*__ 41 __*--*__ 0 __*--*__ ANNSET-1"] = "238295",
+            ["CompositePMIGroup: 178123 __*--*__ 41 __*--*__ 0 __*--*__ ANNSET-1"] = "178123",
+            ["Table 93_1"] = "93"
+        };
+
+        [Fact]
+        public void CompositeNamesGiveTheirEntityIds()
+        {
+            Assert.Equal(compositeNames, compositeNames.ToDictionary(n => n.Key, n => Rules.Results.Value["composite " + n.Key]));
+        }
+
         /// <summary>Applies the program's own rules, by reflection, to parts opened in a fresh AppDomain.</summary>
         public class Rules : MarshalByRefObject
         {
@@ -261,6 +278,11 @@ namespace CoreNXOpenTranslator.Tests
                 results["leaf occurrence id"] = Call("GetEntityId", leaf).ToString();
                 results["sub id"] = Call("GetEntityId", sub).ToString();
                 results["inch scale"] = ((double)Call("GetScaleFactor", top)).ToString(CultureInfo.InvariantCulture);
+                Program.logger = Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
+                foreach (string name in compositeNames.Keys)
+                {
+                    results["composite " + name] = Call("GetNXEntityIdFromCompositeAnnotationName", name).ToString();
+                }
 
                 var bracket = session.Parts.Open(Path.Combine(folder, "bracket.prt"), out _);
                 for (uint t = 1; NXObjectManager.Get((Tag)t) is TaggedObject o; t++)

@@ -52,7 +52,8 @@ namespace NXOpen.UF
         }
 
         /// <summary>The work view of the work part.</summary>
-        public void AskWorkView(out Tag view) => view = UFModel.TagOf(UFModel.WorkPart.ModelingViews.WorkView);
+        public void AskWorkView(out Tag view) =>
+            view = UFModel.TagOf(UFModel.WorkPart.All<View>().FirstOrDefault(v => v.GetBool("work")) ?? UFModel.WorkPart.ModelingViews.WorkView);
 
         /// <summary>
         /// The next object of the view: what it shows, what is erased in it, the objects that belong

@@ -7,6 +7,9 @@
 //       Display.cs; matrix: the orientation, rows X Y Z (identity when not given); origin: the
 //       view's centre in absolute coordinates (also its AbsoluteOrigin); scale (1 when not given);
 //       xyClip (four zeros when not given); explosion: read by the assemblies area.
+//   <View id="35" name="SHEET" work="true"/>
+//       a view that is not a modeling view (as a drawing's); as the part's work view,
+//       ModelingViews.WorkView refuses it.
 //   <CutView id="50" name="SECTION 1" cutBodies="40" uncutBodies="10" toolBodies="41" .../>
 //       a modeling view (same attributes) that cuts bodies: the i-th cut body is made from the
 //       i-th uncut body; the tool bodies cut them.
@@ -206,8 +209,16 @@ namespace NXOpen
 
         public ModelingView[] ToArray() => Home.All<ModelingView>().ToArray();
 
-        /// <summary>The view marked work="true", else the first modeling view (null when there is none).</summary>
-        public ModelingView WorkView => Home.All<ModelingView>().FirstOrDefault(v => v.GetBool("work")) ?? Home.All<ModelingView>().FirstOrDefault();
+        /// <summary>
+        /// The view marked work="true", else the first modeling view (null when there is none);
+        /// throws when the marked view is not a modeling view.
+        /// </summary>
+        public ModelingView WorkView => Home.All<View>().FirstOrDefault(v => v.GetBool("work")) switch
+        {
+            null => Home.All<ModelingView>().FirstOrDefault(),
+            ModelingView view => view,
+            _ => throw new NXException("The work view is not a modeling view")
+        };
     }
 
     /// <summary>The part's views other than cut views.</summary>
