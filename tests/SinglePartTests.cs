@@ -170,14 +170,15 @@ namespace CoreNXOpenTranslator.Tests
 
         /// <summary>A spline that NX can't facet at any tolerance is given up; the other curve still goes out.</summary>
         [Fact]
-        public void CurveThatCannotBeFacetedIsGivenUp()
+        public async Task CurveThatCannotBeFacetedIsGivenUp()
         {
             var conversion = Task.Run(() => Conversion.Run("curves/wire.prt"));
-            Assert.True(conversion.Wait(TimeSpan.FromMinutes(2)), "the conversion hangs");
-            Assert.True(conversion.Result.Succeeded, conversion.Result.Log);
-            var geometry = Conversion.Entries(conversion.Result.Data("AddWireFrameGeometry").Single())["1"].Elements();
+            Assert.Same(conversion, await Task.WhenAny(conversion, Task.Delay(TimeSpan.FromMinutes(2))));
+            var wire = await conversion;
+            Assert.True(wire.Succeeded, wire.Log);
+            var geometry = Conversion.Entries(wire.Data("AddWireFrameGeometry").Single())["1"].Elements();
             Assert.Equal(new[] { "20" }, geometry.Select(g => g.Element("entityId").Value));
-            Assert.Contains("No tessellation data for curve", conversion.Result.Log);
+            Assert.Contains("No tessellation data for curve", wire.Log);
         }
 
         [Fact]
