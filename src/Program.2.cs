@@ -60,7 +60,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 try
                 {
                     //  This can fail with newer native PMI
-                    workModelingView = viewToAssign = (ModelingView) workPart.ModelingViews.WorkView;
+                    workModelingView = viewToAssign = workPart.ModelingViews.WorkView;
                 }
                 catch
                 {
@@ -147,7 +147,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         ufSession.View.AskViewDependentStatus(annotationTag, out dependsOnView, out dependentViewName);
                         // If we have a separate affiliation view, retrieve it so we can create the right CSys for linesAndText importing
                         if (dependsOnView == 1
-                            && ((NXObject)workModelingView)?.Name != dependentViewName)
+                            && workModelingView?.Name != dependentViewName)
                         {
                             // add the referenced view to make these results appear in its map
                             var viewsList = new List<View>();

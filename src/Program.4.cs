@@ -19,11 +19,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
           NXObject objectToBeAssociated)
         {
             uint entityId = Program.GetEntityId(objectToBeAssociated);
-            uint partEntityId = Program.GetEntityId((NXObject)nxPart);
+            uint partEntityId = Program.GetEntityId(nxPart);
             Type type = objectToBeAssociated.GetType();
             using (Program.logger.BeginScope("AddPmiAssociation for part (" + nxPart?.ToString() + " = " + partEntityId.ToString() + ") and component " + componentId.ToString() + " between PMI " + pmiId.ToString() + " and object " + entityId.ToString() + " of entityType: " + type.ToString()))
             {
-                NXOpen.Assemblies.Component component = (NXOpen.Assemblies.Component)null;
+                NXOpen.Assemblies.Component component = null;
                 HashSet<NXObject> associatedObjects;
                 // The object is recorded against the PMI before any type check, so it stays in
                 // annotationIdToAssociatedObjects even when this method later returns false (PMI
@@ -87,7 +87,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                         doubleList.Add(transform[row, column] * scaleFactor);
                                 }
                             }
-                            componentTransform = new Matrix4x4((IEnumerable<double>)doubleList);
+                            componentTransform = new Matrix4x4(doubleList);
                         }
                         catch (Exception ex)
                         {
@@ -109,7 +109,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     {
                         Program.logger.Log(LogLevel.Debug, "Found Body Feature, adding associations to entities created by feature");
                         List<NXObject> nxObjectList = new List<NXObject>();
-                        nxObjectList.AddRange((IEnumerable<NXObject>)bodyFeature.GetFaces());
+                        nxObjectList.AddRange(bodyFeature.GetFaces());
                         Program.logger.Log(LogLevel.Debug, "There were " + nxObjectList.Count.ToString() + " created.");
                         bool anyAssociationAdded = false;
                         foreach (NXObject createdEntity in nxObjectList)
@@ -151,7 +151,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         if (csysFeature != null)
                         {
                             nxEntityType = NXEntityType.CsysReference;
-                            entityId = Program.GetEntityId((NXObject)csysFeature);
+                            entityId = Program.GetEntityId(csysFeature);
                             break;
                         }
                         break;
@@ -184,18 +184,18 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 }
                 List<CadDocBreadCrumbPath> crumbPaths = new List<CadDocBreadCrumbPath>();
                 if (component != null)
-                    crumbPaths.AddRange((IEnumerable<CadDocBreadCrumbPath>)Program.GetParentCrumbPath(objectToBeAssociated, component));
+                    crumbPaths.AddRange(Program.GetParentCrumbPath(objectToBeAssociated, component));
                 else
                 {
                     CadDocBreadCrumbPath partCrumbPath = new CadDocBreadCrumbPath();
-                    partCrumbPath.AddId((int)Program.GetEntityId((NXObject)nxPart));
+                    partCrumbPath.AddId((int)Program.GetEntityId(nxPart));
                     crumbPaths.Add(partCrumbPath);
                 }
                 // Crumb paths are only logged for bodies; the text shows every path, e.g. " (a)
                 // (b)".
                 if (nxEntityType == NXEntityType.Body)
                 {
-                    string crumbPathText = crumbPaths.Aggregate<CadDocBreadCrumbPath, string>("", (Func<string, CadDocBreadCrumbPath, string>)((current, crumbPath) => current + " (" + (object)crumbPath + ")"));
+                    string crumbPathText = crumbPaths.Aggregate<CadDocBreadCrumbPath, string>("", (current, crumbPath) => current + " (" + crumbPath + ")");
                     Program.logger.Log(LogLevel.Debug, "    crumbPath has length " + crumbPaths.Count.ToString() + " crumbPath: " + crumbPathText);
                 }
                 foreach (CadDocBreadCrumbPath breadCrumbPath in crumbPaths)
@@ -234,7 +234,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                         Body ownerBody = Program.GetOwnerBody((Edge)objectToBeAssociated);
                                         if (ownerBody == null)
                                             continue;
-                                        parentComponentId = Program.GetEntityId((NXObject)ownerBody);
+                                        parentComponentId = Program.GetEntityId(ownerBody);
                                         ownerBodyId = parentComponentId;
                                         Program.logger.Log(LogLevel.Debug, "    setting parentComponentId = " + parentComponentId.ToString() + " (ownerBodyId)");
                                         break;
@@ -244,7 +244,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                         Body faceOwnerBody = Program.GetOwnerBody((Face)objectToBeAssociated);
                                         if (faceOwnerBody == null)
                                             continue;
-                                        parentComponentId = Program.GetEntityId((NXObject)faceOwnerBody);
+                                        parentComponentId = Program.GetEntityId(faceOwnerBody);
                                         ownerBodyId = parentComponentId;
                                         Program.logger.Log(LogLevel.Debug, "    setting parentComponentId = " + parentComponentId.ToString() + " (ownerBodyId)");
                                         break;
@@ -301,7 +301,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         private static IEnumerable<NXObject> SafeGetObjectsNX11(
           NXOpen.Annotations.AssociatedObject associatedObject)
         {
-            NXObject[] nxObjectArray = (NXObject[])null;
+            NXObject[] nxObjectArray = null;
             try
             {
                 // Any exception is logged and swallowed, so callers receive null and must handle
@@ -312,14 +312,14 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             {
                 Program.logger.Log(LogLevel.Error, "SafeGetObjects " + ex.Message + "\n" + ex.StackTrace);
             }
-            return (IEnumerable<NXObject>)nxObjectArray;
+            return nxObjectArray;
         }
 
         private static IEnumerable<NXObject> SafeGetObjects(
           NXOpen.Annotations.AssociatedObject associatedObject)
         {
             LogLevel logLevel = LogLevel.Debug;
-            string message = "calling SafeGetObjectsNX11 " + (object)associatedObject;
+            string message = "calling SafeGetObjectsNX11 " + associatedObject;
             Program.logger.Log(logLevel, message);
             return Program.SafeGetObjectsNX11(associatedObject);
         }
@@ -330,15 +330,15 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             // Returns null for a null component, which happens for a top-level component whose
             // Parent is null.
             if (nxComponent == null)
-                return (CadDocBreadCrumbPath)null;
+                return null;
             CadDocBreadCrumbPath crumbPath = new CadDocBreadCrumbPath();
-            crumbPath.AddId((int)Program.GetEntityId((NXObject)nxComponent));
+            crumbPath.AddId((int)Program.GetEntityId(nxComponent));
             // Ids run from the given component outward to the root, so the innermost id comes
             // first.
             while (nxComponent.Parent != null)
             {
                 nxComponent = nxComponent.Parent;
-                crumbPath.AddId((int)Program.GetEntityId((NXObject)nxComponent));
+                crumbPath.AddId((int)Program.GetEntityId(nxComponent));
             }
             return crumbPath;
         }
@@ -354,7 +354,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 // A component target is placed under its parent's path, not its own.
                 CadDocBreadCrumbPath componentCrumbPath = Program.GetComponentCrumbPath(componentObject.Parent);
                 breadCrumbPathList.Add(componentCrumbPath);
-                return (IEnumerable<CadDocBreadCrumbPath>)breadCrumbPathList;
+                return breadCrumbPathList;
             }
             NXOpen.Assemblies.Component owningComponent = nxObject.OwningComponent;
             if (owningComponent == null)
@@ -375,14 +375,14 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     if (componentRef != null)
                     {
                         breadCrumbPathList.Add(Program.GetComponentCrumbPath(componentRef));
-                        return (IEnumerable<CadDocBreadCrumbPath>)breadCrumbPathList;
+                        return breadCrumbPathList;
                     }
                 }
                 // A subassembly component can map to several occurrences in the root assembly, so
                 // one path is produced for each.
-                breadCrumbPathList.AddRange(Program.rootCompAssy.MapComponentsFromSubassembly(owningComponent).Select<NXOpen.Assemblies.Component, CadDocBreadCrumbPath>((Func<NXOpen.Assemblies.Component, CadDocBreadCrumbPath>)(parentComponent => Program.GetComponentCrumbPath(parentComponent))));
+                breadCrumbPathList.AddRange(Program.rootCompAssy.MapComponentsFromSubassembly(owningComponent).Select<NXOpen.Assemblies.Component, CadDocBreadCrumbPath>(parentComponent => Program.GetComponentCrumbPath(parentComponent)));
             }
-            return (IEnumerable<CadDocBreadCrumbPath>)breadCrumbPathList;
+            return breadCrumbPathList;
         }
 
         private static bool IsDraftingEntity(NXObject nxObject)
@@ -446,12 +446,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         {
             NXOpen.Layer.LayerManager layers = nxPart.Layers;
             Dictionary<string, HashSet<int>> viewToVisibleLayersMap = new Dictionary<string, HashSet<int>>();
-            NXOpen.Layer.StateInfo[] visibilities = (NXOpen.Layer.StateInfo[])null;
+            NXOpen.Layer.StateInfo[] visibilities = null;
             foreach (KeyValuePair<string, NXOpen.ModelingView> keyValuePair in viewNameToViewMap)
             {
                 string key = keyValuePair.Key;
                 NXOpen.ModelingView modelingView = keyValuePair.Value;
-                layers.GetVisibilitiesInView((NXOpen.View)modelingView, ref visibilities);
+                layers.GetVisibilitiesInView(modelingView, ref visibilities);
                 foreach (NXOpen.Layer.StateInfo stateInfo in visibilities)
                 {
                     if (stateInfo.State == NXOpen.Layer.State.Visible)
@@ -476,11 +476,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             // Second pass: any layer visible in some view but hidden globally is made visible in
             // the part. This changes layer state in the open part and runs after the map is
             // complete, so it does not affect the result.
-            NXOpen.Layer.StateInfo[] viewVisibilities = (NXOpen.Layer.StateInfo[])null;
+            NXOpen.Layer.StateInfo[] viewVisibilities = null;
             foreach (KeyValuePair<string, NXOpen.ModelingView> keyValuePair in viewNameToViewMap)
             {
                 NXOpen.ModelingView modelingView = keyValuePair.Value;
-                layers.GetVisibilitiesInView((NXOpen.View)modelingView, ref viewVisibilities);
+                layers.GetVisibilitiesInView(modelingView, ref viewVisibilities);
                 foreach (NXOpen.Layer.StateInfo stateInfo in viewVisibilities)
                 {
                     int layer = stateInfo.Layer;
@@ -512,7 +512,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 if (feature != null)
                     return feature;
             }
-            return (NXOpen.Features.DatumCsys)null;
+            return null;
         }
     }
 }

@@ -165,7 +165,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 Tag pmiTag;
                 try
                 {
-                    ufSession.Gdt.AskTolFeatOfInstance((nxObject as NXObject).Tag, out pmiTag);
+                    ufSession.Gdt.AskTolFeatOfInstance(nxObject.Tag, out pmiTag);
                     // A non-null tolerance feature means this displayable object is an instance of
                     // PMI. Any failure in the query leaves the type as kOther.
                     if (pmiTag != 0)
