@@ -168,7 +168,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     ufSession.Gdt.AskTolFeatOfInstance(nxObject.Tag, out pmiTag);
                     // A non-null tolerance feature means this displayable object is an instance of
                     // PMI. Any failure in the query leaves the type as kOther.
-                    if (pmiTag != 0)
+                    if (pmiTag != Tag.Null)
                     {
                         eType = NXEntityType.kPMI;
                     }
