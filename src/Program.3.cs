@@ -192,8 +192,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             // can throw.
             ufSession.Part.ClearHistoryList(modNode);
             logger.LogInformation("programString: '" + program + "'");
-            double version = GetNXVersionNumberFromProgramString(program);
-            return version;
+            return GetNXVersionNumberFromProgramString(program);
         }
 
         private static List<DisplayableObject> CollectDisplayableObjectsForCompositeAnnotation(uint annotationEntityId, string annotationName,

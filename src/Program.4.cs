@@ -318,9 +318,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         private static IEnumerable<NXObject> SafeGetObjects(
           NXOpen.Annotations.AssociatedObject associatedObject)
         {
-            LogLevel logLevel = LogLevel.Debug;
-            string message = "calling SafeGetObjectsNX11 " + associatedObject;
-            Program.logger.Log(logLevel, message);
+            Program.logger.Log(LogLevel.Debug, "calling SafeGetObjectsNX11 " + associatedObject);
             return Program.SafeGetObjectsNX11(associatedObject);
         }
 
@@ -352,8 +350,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             if (componentObject != null)
             {
                 // A component target is placed under its parent's path, not its own.
-                CadDocBreadCrumbPath componentCrumbPath = Program.GetComponentCrumbPath(componentObject.Parent);
-                breadCrumbPathList.Add(componentCrumbPath);
+                breadCrumbPathList.Add(Program.GetComponentCrumbPath(componentObject.Parent));
                 return breadCrumbPathList;
             }
             NXOpen.Assemblies.Component owningComponent = nxObject.OwningComponent;
@@ -361,8 +358,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             {
                 if (nxComponent != null)
                 {
-                    CadDocBreadCrumbPath crumbPath = Program.GetComponentCrumbPath(nxComponent);
-                    breadCrumbPathList.Add(crumbPath);
+                    breadCrumbPathList.Add(Program.GetComponentCrumbPath(nxComponent));
                 }
             }
             else
@@ -488,9 +484,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         layers.SetState(layer, NXOpen.Layer.State.Visible);
                 }
             }
-            LogLevel logLevel = LogLevel.Debug;
-            string message = "leaving GetVisibleLayersInView, viewToVisibleLayersMap has " + viewToVisibleLayersMap.Count.ToString() + " Keys";
-            Program.logger.Log(logLevel, message);
+            Program.logger.Log(LogLevel.Debug, "leaving GetVisibleLayersInView, viewToVisibleLayersMap has " + viewToVisibleLayersMap.Count.ToString() + " Keys");
             return viewToVisibleLayersMap;
         }
 
