@@ -279,12 +279,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                 // Index i holds the status of layer i + 1, since NX layers run from 1 to 256;
                 // RestoreLayerStatuses needs this snapshot to undo the hiding below.
-                var isVisibleLayerStatus = new int[256];
+                var originalLayerStatuses = new int[256];
                 // save layer visibility
                 for (int i = 0; i < 256; ++i)
                 {
                     int layer = i + 1;
-                    ufSession.Layer.AskStatus(layer, out isVisibleLayerStatus[i]);
+                    ufSession.Layer.AskStatus(layer, out originalLayerStatuses[i]);
                 }
 
                 // UF_LAYER_WORK_LAYER = 1, UF_LAYER_ACTIVE = 2, UF_LAYER_INACTIVE =3, UF_LAYER_HIDDEN = 4
@@ -333,7 +333,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     ufSession.Undo.UndoToMark(startMark, "convertToLinesAndText");
                     ufSession.Undo.DeleteMark(startMark, "convertToLinesAndText");
                     // restore visibilities, layer visibility statuses were saved at method entry
-                    RestoreLayerStatuses(originalWorkLayer, isVisibleLayerStatus);
+                    RestoreLayerStatuses(originalWorkLayer, originalLayerStatuses);
                     // Returns Tag.Null, since nothing has been imported yet.
                     return importedLinesAndText;
                 }
@@ -603,7 +603,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     AssignWorkView(viewToAssign, ref workModelingView, ref workPart, ref initialWorkLayout);
                 }
                 // restore visibilities, layer visibility statuses were saved at method entry
-                RestoreLayerStatuses(originalWorkLayer, isVisibleLayerStatus);
+                RestoreLayerStatuses(originalWorkLayer, originalLayerStatuses);
                 workModelingView.Regenerate();
                     
                 logger.Log(LogLevel.Debug, $"restored Layer statuses");
@@ -651,7 +651,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             continue;
                         }
                         NXOpen.TaggedObject taggedObj = gpMgr.GetTaggedObject(memberTag);
-                        string str = taggedObj.GetType().ToString();
+                        string typeName = taggedObj.GetType().ToString();
                         if (taggedObj is NXOpen.Annotations.Note)
                         {
                             NXOpen.Annotations.Note note = (NXOpen.Annotations.Note)taggedObj;
@@ -671,7 +671,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         }
                         else
                         {
-                            logger.Log(LogLevel.Warning, "unexpected object type " + str);
+                            logger.Log(LogLevel.Warning, "unexpected object type " + typeName);
                         }
                     }
                     logger.Log(LogLevel.Debug, "Found " + notes.Count.ToString() + " notes in this annotation: " + notes_logString);
