@@ -97,9 +97,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                         {
                                             uint asciiNoteEntityId = GetEntityId(asciiNote);
                                             logger.LogDebug("    section" + iSection + ": (" + asciiNote + " = " + asciiNoteEntityId + ")");
-                                            Tag displayableObjects = ConvertAnnotationToLinesAndText(nxPart, ref layerIdToNXObjectsMap,
+                                            Tag importedLinesAndText = ConvertAnnotationToLinesAndText(nxPart, ref layerIdToNXObjectsMap,
                                                 asciiNote.Tag, viewNameToViewMap, gbd, null, sectionName, "");
-                                            UnpackGroupOfLinesAndText(displayableObjects, gbd, sectionName);
+                                            UnpackGroupOfLinesAndText(importedLinesAndText, gbd, sectionName);
                                             tags.Add(asciiNote.Tag);
                                         }
                                     }
@@ -113,9 +113,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             // converted, so deleting one cannot disturb the section enumeration of
                             // the same table; a note whose conversion threw is never added and so
                             // never deleted.
-                            foreach (Tag tableTag in tags)
+                            foreach (Tag noteTag in tags)
                             {
-                                DeleteObjectWithTag(tableTag);
+                                DeleteObjectWithTag(noteTag);
                             }
                         }
                     }
@@ -214,9 +214,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
             // Notes come first, then curves; a member that is not a DisplayableObject is added as
             // null.
-            foreach (NXObject aCurve in compositePMI.notes)
+            foreach (NXObject aNote in compositePMI.notes)
             {
-                collectionOfDisplayableObjects.Add(aCurve as DisplayableObject);
+                collectionOfDisplayableObjects.Add(aNote as DisplayableObject);
             }
             foreach (NXObject aCurve in compositePMI.curves)
             {
@@ -243,10 +243,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
             uint annotationEntityId = GetEntityId(annotation);
             string annName = annotation.ToString();
-            int index1 = annName.IndexOf(" ");
+            int firstSpaceIndex = annName.IndexOf(" ");
             // The name is the first word of the annotation's display text plus its entity id, for
             // example "Note 4711", so it is unique per annotation within the component.
-            string annotationName = annName.Substring(0, index1 + 1) + annotationEntityId;
+            string annotationName = annName.Substring(0, firstSpaceIndex + 1) + annotationEntityId;
 
             Tag displayableTag = ((Annotation)annotation.Prototype).Tag;
             NXOpen.Part prototypeOwningPart = annotation.Prototype.OwningPart as NXOpen.Part;
@@ -295,10 +295,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
             // Walk the tags of the results of the annotation conversion to unpack a group of one or more lines or text
             List<DisplayableObject> collectionOfDisplayableObjects = new List<DisplayableObject>();
-            Tag displayableObjects = ConvertAnnotationToLinesAndText(
+            Tag importedLinesAndText = ConvertAnnotationToLinesAndText(
                 annotation.OwningPart as NXOpen.Part, ref layerIdToNXObjectsMap, displayableTag, viewNameToViewMap, gbd, collectionOfDisplayableObjects,
                 annotationName, viewName);
-            UnpackGroupOfLinesAndText(displayableObjects, gbd, annotationName);
+            UnpackGroupOfLinesAndText(importedLinesAndText, gbd, annotationName);
 
             // Collecting and adding the geometry groups must come after the unpack, because the
             // composite lookup below depends on the entries that conversion created.
