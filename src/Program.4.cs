@@ -71,7 +71,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             // still recorded.
                             Program.ufSession.Assem.AskComponentData(owningComponent.Tag, out origname, out refset, out owningOccurrenceId, point, csys, transform);
                             double scaleFactor = Program.GetScaleFactor(nxPart);
-                            List<double> doubleList = new List<double>();
+                            List<double> transformValues = new List<double>();
                             for (int column = 0; column < 4; ++column)
                             {
                                 for (int row = 0; row < 4; ++row)
@@ -82,12 +82,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                     // list is in column-major order, e.g. transform[0,3]=10 with
                                     // scale 25.4 becomes element 12 = 254.
                                     if (column < 3 || row == 3)
-                                        doubleList.Add(transform[row, column]);
+                                        transformValues.Add(transform[row, column]);
                                     else
-                                        doubleList.Add(transform[row, column] * scaleFactor);
+                                        transformValues.Add(transform[row, column] * scaleFactor);
                                 }
                             }
-                            componentTransform = new Matrix4x4(doubleList);
+                            componentTransform = new Matrix4x4(transformValues);
                         }
                         catch (Exception ex)
                         {
@@ -108,11 +108,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     if (bodyFeature != null)
                     {
                         Program.logger.Log(LogLevel.Debug, "Found Body Feature, adding associations to entities created by feature");
-                        List<NXObject> nxObjectList = new List<NXObject>();
-                        nxObjectList.AddRange(bodyFeature.GetFaces());
-                        Program.logger.Log(LogLevel.Debug, "There were " + nxObjectList.Count.ToString() + " created.");
+                        List<NXObject> createdEntities = new List<NXObject>();
+                        createdEntities.AddRange(bodyFeature.GetFaces());
+                        Program.logger.Log(LogLevel.Debug, "There were " + createdEntities.Count.ToString() + " created.");
                         bool anyAssociationAdded = false;
-                        foreach (NXObject createdEntity in nxObjectList)
+                        foreach (NXObject createdEntity in createdEntities)
                         {
                             Program.logger.Log(LogLevel.Debug, "    adding association for entity:" + createdEntity?.ToString());
                             anyAssociationAdded = Program.AddPmiAssociation(nxPart, componentId, pmiId, createdEntity) | anyAssociationAdded;
@@ -301,18 +301,18 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         private static IEnumerable<NXObject> SafeGetObjectsNX11(
           NXOpen.Annotations.AssociatedObject associatedObject)
         {
-            NXObject[] nxObjectArray = null;
+            NXObject[] objects = null;
             try
             {
                 // Any exception is logged and swallowed, so callers receive null and must handle
                 // it.
-                nxObjectArray = associatedObject.GetObjects();
+                objects = associatedObject.GetObjects();
             }
             catch (Exception ex)
             {
                 Program.logger.Log(LogLevel.Error, "SafeGetObjects " + ex.Message + "\n" + ex.StackTrace);
             }
-            return nxObjectArray;
+            return objects;
         }
 
         private static IEnumerable<NXObject> SafeGetObjects(
@@ -443,26 +443,26 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             NXOpen.Layer.LayerManager layers = nxPart.Layers;
             Dictionary<string, HashSet<int>> viewToVisibleLayersMap = new Dictionary<string, HashSet<int>>();
             NXOpen.Layer.StateInfo[] visibilities = null;
-            foreach (KeyValuePair<string, NXOpen.ModelingView> keyValuePair in viewNameToViewMap)
+            foreach (KeyValuePair<string, NXOpen.ModelingView> viewNameAndView in viewNameToViewMap)
             {
-                string key = keyValuePair.Key;
-                NXOpen.ModelingView modelingView = keyValuePair.Value;
+                string viewName = viewNameAndView.Key;
+                NXOpen.ModelingView modelingView = viewNameAndView.Value;
                 layers.GetVisibilitiesInView(modelingView, ref visibilities);
                 foreach (NXOpen.Layer.StateInfo stateInfo in visibilities)
                 {
                     if (stateInfo.State == NXOpen.Layer.State.Visible)
                     {
                         int layer = stateInfo.Layer;
-                        List<NXObject> nxObjectList;
+                        List<NXObject> nxObjectsOnLayer;
                         // A visible layer is listed for a view only if it holds kept objects, and
                         // a view with no such layer gets no key.
-                        if (layerIdToNXObjectsMap.TryGetValue(layer, out nxObjectList) && nxObjectList.Count > 0)
+                        if (layerIdToNXObjectsMap.TryGetValue(layer, out nxObjectsOnLayer) && nxObjectsOnLayer.Count > 0)
                         {
                             HashSet<int> visibleLayers;
-                            if (!viewToVisibleLayersMap.TryGetValue(key, out visibleLayers))
+                            if (!viewToVisibleLayersMap.TryGetValue(viewName, out visibleLayers))
                             {
                                 visibleLayers = new HashSet<int>();
-                                viewToVisibleLayersMap.Add(key, visibleLayers);
+                                viewToVisibleLayersMap.Add(viewName, visibleLayers);
                             }
                             visibleLayers.Add(layer);
                         }
@@ -473,9 +473,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             // the part. This changes layer state in the open part and runs after the map is
             // complete, so it does not affect the result.
             NXOpen.Layer.StateInfo[] viewVisibilities = null;
-            foreach (KeyValuePair<string, NXOpen.ModelingView> keyValuePair in viewNameToViewMap)
+            foreach (KeyValuePair<string, NXOpen.ModelingView> viewNameAndView in viewNameToViewMap)
             {
-                NXOpen.ModelingView modelingView = keyValuePair.Value;
+                NXOpen.ModelingView modelingView = viewNameAndView.Value;
                 layers.GetVisibilitiesInView(modelingView, ref viewVisibilities);
                 foreach (NXOpen.Layer.StateInfo stateInfo in viewVisibilities)
                 {
