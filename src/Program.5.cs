@@ -95,7 +95,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                 // Tool bodies are keyed by their feature Timestamp, the same key
                                 // PopulateToolBodyMap uses. If importCutViews was false the map is
                                 // empty and this lookup always misses.
-                                if (toolBodyMap.TryGetValue(associatedFeature.Timestamp, out Body body1))
+                                if (toolBodyMap.TryGetValue(associatedFeature.Timestamp, out Body toolBody))
                                 {
                                     // Clear out any bounding box volumes which do not overlap at all
                                     double[] bboxPoints = new double[6];
@@ -104,9 +104,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                     // (0..2) followed by the max corner (3..5).
                                     BBox boxA = new BBox(new Vector3d(bboxPoints[0], bboxPoints[1], bboxPoints[2]), new Vector3d(bboxPoints[3], bboxPoints[4], bboxPoints[5]));
 
-                                    double[] bboxPoints1 = new double[6];
-                                    ufSession.Modl.AskBoundingBox(body1.Tag, bboxPoints1);
-                                    BBox boxB = new BBox(new Vector3d(bboxPoints1[0], bboxPoints1[1], bboxPoints1[2]), new Vector3d(bboxPoints1[3], bboxPoints1[4], bboxPoints1[5]));
+                                    double[] toolBboxPoints = new double[6];
+                                    ufSession.Modl.AskBoundingBox(toolBody.Tag, toolBboxPoints);
+                                    BBox boxB = new BBox(new Vector3d(toolBboxPoints[0], toolBboxPoints[1], toolBboxPoints[2]), new Vector3d(toolBboxPoints[3], toolBboxPoints[4], toolBboxPoints[5]));
                                     // Cheap pre-check before the costly boolean. Boxes that share
                                     // no volume cannot form a cut, so the body is treated as lying
                                     // wholly on the non-material side.
@@ -128,7 +128,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                         // line means it succeeded, and the body is shown only when
                                         // cutViewMaterialSide is true. The result tags are not
                                         // read, because the rollback in finally removes them.
-                                        ufSession.Modl.SubtractBodies(body.Tag, body1.Tag, out nCopies, out Tag[] resultCopies);
+                                        ufSession.Modl.SubtractBodies(body.Tag, toolBody.Tag, out nCopies, out Tag[] resultCopies);
                                         logger.Log(LogLevel.Debug, string.Format("{0} " + entityId + " since it is an uncut body of this view and subtract succeeded.", cutViewMaterialSide ? " Showing " : " Skipping "));
                                         return cutViewMaterialSide;
                                     }
@@ -313,19 +313,19 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             Tag instanceTag;
             uint entityId;
             bool isDatum;
-            NXOpen.UF.UFGdt.AnnotationTags Tags;
-            foreach (var ch in displayableObjectsInLayers)
+            NXOpen.UF.UFGdt.AnnotationTags annotationTags;
+            foreach (var displayableObject in displayableObjectsInLayers)
             {
-                if (ch == null)
+                if (displayableObject == null)
                 {
                     continue;
                 }
 
                 try
                 {
-                    logger.Log(LogLevel.Debug, "Considering toleranceDisplayInstance: " + ch);
-                    instanceTag = ch.Tag;
-                    entityId = GetEntityId(ch);
+                    logger.Log(LogLevel.Debug, "Considering toleranceDisplayInstance: " + displayableObject);
+                    instanceTag = displayableObject.Tag;
+                    entityId = GetEntityId(displayableObject);
                     // Any failure while reading the instance skips it. Objects in the layers that
                     // are not tolerance instances end here or at the null-tag check below.
                     ufSession.Gdt.AskTolFeatOfInstance(instanceTag, out toleranceFeatureTag);
@@ -358,8 +358,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         logger.Log(LogLevel.Debug, "was a datum  --> hijacking name for " + entityId);
                         // Only datum features rename the instance itself. Frames and dimensions
                         // are renamed below for every tolerance feature.
-                        HijackName(ch, entityId, null);
-                        logger.Log(LogLevel.Debug, "    hijacked name: " + ch.Name);
+                        HijackName(displayableObject, entityId, null);
+                        logger.Log(LogLevel.Debug, "    hijacked name: " + displayableObject.Name);
                     }
                     else
                     {
@@ -372,7 +372,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         // Annotation tags are asked from the instance first. If NX rejects that,
                         // the query is retried on the tolerance feature, and the item is skipped
                         // only if both attempts fail.
-                        ufSession.Gdt.AskAnnotationTags(instanceTag, out Tags);
+                        ufSession.Gdt.AskAnnotationTags(instanceTag, out annotationTags);
                     }
                     catch (NXOpen.NXException nxOuter)
                     {
@@ -380,7 +380,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         try
                         {
                             logger.Log(LogLevel.Debug, "            try toleranceFeatureTag: " + toleranceFeatureTag + " instead");
-                            ufSession.Gdt.AskAnnotationTags(toleranceFeatureTag, out Tags);
+                            ufSession.Gdt.AskAnnotationTags(toleranceFeatureTag, out annotationTags);
                         }
                         catch (Exception eOuter)
                         {
@@ -389,40 +389,40 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         }
                     }
 
-                    logger.Log(LogLevel.Debug, "identified a toleranceFeature which has " + Tags.num_feature_control_frame_tags + " featureControlFrames and " + Tags.num_dimension_tags + " dimensionTags");
+                    logger.Log(LogLevel.Debug, "identified a toleranceFeature which has " + annotationTags.num_feature_control_frame_tags + " featureControlFrames and " + annotationTags.num_dimension_tags + " dimensionTags");
 
-                    logger.Log(LogLevel.Debug, "    Extracting " + Tags.num_feature_control_frame_tags + " feature Control Frames:");
-                    for (int ifcf = 0; ifcf < Tags.num_feature_control_frame_tags; ifcf++)
+                    logger.Log(LogLevel.Debug, "    Extracting " + annotationTags.num_feature_control_frame_tags + " feature Control Frames:");
+                    for (int ifcf = 0; ifcf < annotationTags.num_feature_control_frame_tags; ifcf++)
                     {
-                        var currNXObject2 = GetNXObjectFromTag(Tags.feature_control_frame_tags[ifcf]);
+                        var fcf = GetNXObjectFromTag(annotationTags.feature_control_frame_tags[ifcf]);
 
-                        if (currNXObject2 == null)
+                        if (fcf == null)
                         {
                             logger.Log(LogLevel.Debug, "        null fcf ---> next fcf");
                             continue;
                         }
 
-                        var entityId2 = GetEntityId(currNXObject2);
-                        // Renamed with the instance's entityId, not entityId2, so every frame maps
+                        var fcfEntityId = GetEntityId(fcf);
+                        // Renamed with the instance's entityId, not fcfEntityId, so every frame maps
                         // back to its owning instance.
-                        HijackName(currNXObject2, entityId, null);
-                        logger.Log(LogLevel.Debug, "        FeatureControlFrame: " + entityId2 + " hijackedName: " + currNXObject2.Name + " fcf string: " + currNXObject2);
+                        HijackName(fcf, entityId, null);
+                        logger.Log(LogLevel.Debug, "        FeatureControlFrame: " + fcfEntityId + " hijackedName: " + fcf.Name + " fcf string: " + fcf);
                     }
 
-                    logger.Log(LogLevel.Debug, "    Extracting " + Tags.num_dimension_tags + " dimension tags:");
-                    for (int idimtag = 0; idimtag < Tags.num_dimension_tags; idimtag++)
+                    logger.Log(LogLevel.Debug, "    Extracting " + annotationTags.num_dimension_tags + " dimension tags:");
+                    for (int idimtag = 0; idimtag < annotationTags.num_dimension_tags; idimtag++)
                     {
-                        var currNXObject2 = GetNXObjectFromTag(Tags.dimension_tags[idimtag]);
+                        var dimension = GetNXObjectFromTag(annotationTags.dimension_tags[idimtag]);
 
-                        if (currNXObject2 == null)
+                        if (dimension == null)
                         {
                             logger.Log(LogLevel.Debug, "        null dimension ---> next dimension");
                             continue;
                         }
 
-                        var entityId2 = GetEntityId(currNXObject2);
-                        HijackName(currNXObject2, entityId, null);
-                        logger.Log(LogLevel.Debug, "        Dimension: " + entityId2 + " hijackedName: " + currNXObject2.Name + " dim string: " + currNXObject2);
+                        var dimensionEntityId = GetEntityId(dimension);
+                        HijackName(dimension, entityId, null);
+                        logger.Log(LogLevel.Debug, "        Dimension: " + dimensionEntityId + " hijackedName: " + dimension.Name + " dim string: " + dimension);
                     }
                 }
                 catch (Exception e)
