@@ -194,7 +194,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     // its own children.
                     if (children.Length > 0)
                     {
-                        logger.Log(LogLevel.Debug, "    Skipping non-leaf component " + GetEntityId(nxObject) + " " + ((NXOpen.Assemblies.Component)nxObject).DisplayName);
+                        logger.Log(LogLevel.Debug, "    Skipping non-leaf component " + GetEntityId(nxObject) + " " + component.DisplayName);
                         return false;
                     }
                 }
