@@ -26,7 +26,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             List<string> viewNames = new List<string>();
             // True until the first annotation with a known view list is found. That list seeds
             // viewNames, and every later list is compared against it.
-            bool premiseHelds = true;
+            bool isFirstViewList = true;
             // Becomes false on the first mismatch and stays false. viewNames is then emptied, so
             // nothing is assigned to any view.
             bool isUsedInAllViews = true;
@@ -37,12 +37,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     var pmiEntityId = GetEntityId(annotation);
                     if (dependentObjectToViewsMap.TryGetValue(pmiEntityId, out List<string> sharedViewNames))
                     {
-                        if (premiseHelds)
+                        if (isFirstViewList)
                         {
                             // Copied so that a later Clear() empties only this local list and not
                             // the list held in dependentObjectToViewsMap.
                             viewNames = new List<string>(sharedViewNames);
-                            premiseHelds = false;
+                            isFirstViewList = false;
                         }
                         else if (isUsedInAllViews == true && !viewNames.SequenceEqual(sharedViewNames))
                         {
@@ -59,7 +59,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             if (flatPatternAnnotations.Length == 0)
             {
                 // This fallback runs only when the flat pattern returned no annotations.
-                // premiseHelds is therefore still true here, and the first matching view list
+                // isFirstViewList is therefore still true here, and the first matching view list
                 // seeds viewNames as above.
                 foreach (var viewName in viewNameToDependentObjectsMap.Keys)
                 {
@@ -78,10 +78,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                 var pmiEntityId = GetEntityId(dependentAnnotation);
                                 if (dependentObjectToViewsMap.TryGetValue(pmiEntityId, out List<string> sharedViewNames))
                                 {
-                                    if (premiseHelds)
+                                    if (isFirstViewList)
                                     {
                                         viewNames = new List<string>(sharedViewNames);
-                                        premiseHelds = false;
+                                        isFirstViewList = false;
                                     }
                                     else if (isUsedInAllViews == true && !viewNames.SequenceEqual(sharedViewNames))
                                     {
@@ -366,15 +366,15 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                     // A2 group under A and match an FCF reference to datum A.
                                     var label = datumTarget.DatumLabel.Substring(0, 1);
                                     logger.LogDebug($"BaseDatumTarget has label {label}");
-                                    if (!letterToBaseDatumTargetList.TryGetValue(label, out List<NXOpen.Annotations.Annotation> baseDatums))
+                                    if (!letterToBaseDatumTargetList.TryGetValue(label, out List<NXOpen.Annotations.Annotation> baseDatumTargets))
                                     {
-                                        baseDatums = new List<NXOpen.Annotations.Annotation>();
-                                        letterToBaseDatumTargetList.Add(label, baseDatums);
+                                        baseDatumTargets = new List<NXOpen.Annotations.Annotation>();
+                                        letterToBaseDatumTargetList.Add(label, baseDatumTargets);
                                     }
                                     // Targets that are already listed are not added a second time.
-                                    if (!baseDatums.Contains(datumTarget))
+                                    if (!baseDatumTargets.Contains(datumTarget))
                                     {
-                                        baseDatums.Add(annotation);
+                                        baseDatumTargets.Add(annotation);
                                     }
                                 }
                             }
