@@ -193,7 +193,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             {
                 // In the point case we get back everything associated (typically, the FCF and a point datum)
                 //
-                if (draftingDatumTarget as PointTarget is PointTarget pointTarget)
+                if (draftingDatumTarget is PointTarget pointTarget)
                 {
                     var targetAssociatedObjects = pointTarget.GetAssociatedObject().GetObjects();
                     // A null result means no associated objects, and nothing is added.
