@@ -54,15 +54,15 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         crumbs.Add(rootCrumb);
                     }
 
-                    foreach (CadDocBreadCrumbPath crumbStash in crumbs)
+                    foreach (CadDocBreadCrumbPath crumb in crumbs)
                     {
                         // Entries are keyed by path, group and entity type together, so the same
                         // groupId under a different path or type gets its own record.
-                        CrumbGroupIdTuple crumbGroup = new CrumbGroupIdTuple(crumbStash, groupId, nxEntityType);
+                        CrumbGroupIdTuple crumbGroup = new CrumbGroupIdTuple(crumb, groupId, nxEntityType);
                         // set up a dictionary entry for the crumb<-->HideShowInfo for this group, if it exists, grab it.
                         if (!crumbGroupToHideShowInfoMap.TryGetValue(crumbGroup, out NXViewHideShowInfo hideShowInfo))
                         {
-                            hideShowInfo = new NXViewHideShowInfo(groupId, entityId, crumbStash, nxEntityType);
+                            hideShowInfo = new NXViewHideShowInfo(groupId, entityId, crumb, nxEntityType);
                             crumbGroupToHideShowInfoMap.Add(crumbGroup, hideShowInfo);
                         }
 
@@ -129,26 +129,26 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         /// <returns></returns>
         private static IDictionary<string, bool> PopulateCutViewToMaterialSideMap(Part nxPart, bool importCutViews, Dictionary<String, ModelingView> viewNameToViewMap)
         {
-            Dictionary<string, bool> tempMap = new Dictionary<string, bool>();
+            Dictionary<string, bool> viewNameToHasMaterialOutsideLoopMap = new Dictionary<string, bool>();
 
             if (!importCutViews)
             {
-                return tempMap;
+                return viewNameToHasMaterialOutsideLoopMap;
             }
 
             using (logger.BeginScope("PopulateCutViewToMaterialSideMap"))
             {
-                foreach (object t in nxPart.Features)
+                foreach (object feature in nxPart.Features)
                 {
-                    if (t is MasterCut mc)
+                    if (feature is MasterCut mc)
                     {
                         // Hold on to the Undo mark so that we can delete the additional Marker objects if any created when mc.MakeCurrentFeature() is called
-                        string facetCsysInspectionBuilderStr = "MasterCutBuilder";
+                        string undoMarkName = "MasterCutBuilder";
 
                         // The mark is taken before MakeCurrentFeature so the finally block can
                         // roll back the feature rollback and any marker objects it creates, even
                         // when the builder fails or the loop continues early.
-                        NXOpen.Session.UndoMarkId undoMark = nxSession.SetUndoMark(NXOpen.Session.MarkVisibility.Visible, facetCsysInspectionBuilderStr);
+                        NXOpen.Session.UndoMarkId undoMark = nxSession.SetUndoMark(NXOpen.Session.MarkVisibility.Visible, undoMarkName);
                         mc.MakeCurrentFeature();
 
                         MasterCutBuilder mcb = null;
@@ -170,7 +170,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             // Add throws on a duplicate view name, which the catch logs; a second
                             // cut feature for the same view is then skipped and the first value is
                             // kept.
-                            tempMap.Add(viewName, hasMaterialOutsideLoop);
+                            viewNameToHasMaterialOutsideLoopMap.Add(viewName, hasMaterialOutsideLoop);
                         }
                         catch (Exception e)
                         {
@@ -185,14 +185,14 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             {
                                 // Undo runs before delete; deleting first would leave the part
                                 // rolled back to this cut feature for the rest of the conversion.
-                                nxSession.UndoToMark(undoMark, facetCsysInspectionBuilderStr);
-                                nxSession.DeleteUndoMark(undoMark, facetCsysInspectionBuilderStr);
+                                nxSession.UndoToMark(undoMark, undoMarkName);
+                                nxSession.DeleteUndoMark(undoMark, undoMarkName);
                             }
                         }
                     }
                 }
             }
-            return tempMap;
+            return viewNameToHasMaterialOutsideLoopMap;
         }
 
         private static HashSet<DisplayableObject> GetObjectsVisibleInView(ModelingView view, HashSet<int> visibleLayers, Dictionary<int, List<NXObject>> layerIdToNXObjectsMap)
@@ -204,7 +204,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                 // Objects that are clipped by the view appear in the clipped list and are left out
                 // of the result below.
-                ufSession.View.AskVisibleObjects(view.Tag, out int numberAtExtract, out Tag[] atExtract, out int numberClipped, out Tag[] clipped);
+                ufSession.View.AskVisibleObjects(view.Tag, out int numberVisible, out Tag[] visible, out int numberClipped, out Tag[] clipped);
                 if (numberClipped > 0)
                 {
                     Program.logger.LogDebug("ufSession.View.AskVisibleObjects found " + numberClipped + " clippedObjects.");
@@ -215,7 +215,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     Program.logger.LogDebug("There were no ClippedObjects while in ufSession.View.AskVisibleObjects");
                 }
 
-                foreach (Tag tag in atExtract)
+                foreach (Tag tag in visible)
                 {
                     // clipped objects are not added.
                     if (!clippedTags.Contains(tag) &&
@@ -328,9 +328,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         viewNames.Add(viewName);
 
                         // this is the "one level deep" solution which gets us where we need to go in the majoirty of cases, and doesn't go into deep recursion:
-                        if (dependentObjectToViewsMap.TryGetValue(cadId, out List<string> viewNames2))
+                        if (dependentObjectToViewsMap.TryGetValue(cadId, out List<string> dependentViewNames))
                         {
-                            viewNames2.Add(viewName);
+                            dependentViewNames.Add(viewName);
                         }
 
                         displayableBodies.Add(nxObject);
