@@ -309,7 +309,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             // Occurrence objects are recorded under occurrence entity types. Datum
                             // axes, planes and CSYS occurrences are all recorded as
                             // OccurrenceDirectionalPMI.
-                            if (visibleObject.OwningComponent is Component visibleObjectOwningComp2 && visibleObject.IsOccurrence)
+                            if (visibleObject.OwningComponent is Component visibleObjectOwningComp && visibleObject.IsOccurrence)
                             {
                                 //this variable will be passed to AddHideShowInfo().
                                 if (visibleObjectNXEntityType is NXEntityType.body)
