@@ -33,24 +33,24 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 string markName = "undoBodyAttributes" + part?.ToString();
                 // The mark is invisible in the undo list, so it only serves as a rollback point if
                 // the update below fails.
-                Session.UndoMarkId id1 = nxSession.SetUndoMark(Session.MarkVisibility.Invisible, markName);
+                Session.UndoMarkId undoMarkId = nxSession.SetUndoMark(Session.MarkVisibility.Invisible, markName);
                 try
                 {
                     // If the model update throws, the session is rolled back to this mark so no
                     // half-applied attribute changes remain in the part.
-                    nxSession.UpdateManager.DoUpdate(id1);
+                    nxSession.UpdateManager.DoUpdate(undoMarkId);
                 }
                 catch (NXException ex)
                 {
                     logger.Log(LogLevel.Error, "An exception occurred while SettingUserAttribute updates: " + ex.Message + " " + ex.ErrorCode.ToString());
                     logger.Log(LogLevel.Error, "--->    Setting undo mark id  ");
-                    nxSession.UndoToMark(id1, markName);
+                    nxSession.UndoToMark(undoMarkId, markName);
                 }
                 finally
                 {
                     // The mark is deleted on both paths; it exists only for the duration of this
                     // call.
-                    nxSession.DeleteUndoMark(id1, markName);
+                    nxSession.DeleteUndoMark(undoMarkId, markName);
                 }
             }
         }
@@ -170,7 +170,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         /// </summary>
         private static void HijackDraftingAnnotationNames(Part part)
         {
-            using var method = logger.BeginScope(nameof(HijackDraftingAnnotationNames));
+            using var scope = logger.BeginScope(nameof(HijackDraftingAnnotationNames));
             foreach (ModelingView modelingView in part.ModelingViews)
             {
                 Tag annotationTag = Tag.Null;
@@ -226,21 +226,20 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         continue;
                     }
 
-                    // The face id is used as the key into the inner map, despite the variable
-                    // name.
-                    uint bodyId = GetEntityId(nxFace);
+                    // The face id is used as the key into the inner map.
+                    uint faceId = GetEntityId(nxFace);
                     foreach (CutView cutView in views)
                     {
                         try
                         {
                             // The result gets one entry set per cut view, so a face shown in
                             // several cut views can add its objects more than once.
-                            if (part.CutViews.IsUncutBodyOfView(nxBody, cutView, out Body nxUncutBody))
+                            if (part.CutViews.IsUncutBodyOfView(nxBody, cutView, out Body nxCutBody))
                             {
                                 // If the body is an uncut body but no mapped cut faces exist,
                                 // nothing is added for this view, so the original face is dropped.
-                                if (cutBodyIdToFacesMap.TryGetValue(GetEntityId(nxUncutBody), out var dict) &&
-                                    dict.TryGetValue(bodyId, out var nxCutFaces))
+                                if (cutBodyIdToFacesMap.TryGetValue(GetEntityId(nxCutBody), out var faceIdToCutFacesMap) &&
+                                    faceIdToCutFacesMap.TryGetValue(faceId, out var nxCutFaces))
                                 {
                                     result.AddRange(nxCutFaces);
                                     logger.Log(LogLevel.Debug, "Face mismatch corrected from = " + nxObject.JournalIdentifier + " to " + nxCutFaces[0].JournalIdentifier);
@@ -542,15 +541,15 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         /// Adds "Color" as three invariant-culture RGB values, plus "LineFont" and "LineWidth".
         /// Dictionary.Add throws if a key is already present, including from inside the fallback.
         /// </summary>
-        private static void FillCFWForDisplayableObject(DisplayableObject obj, ref Dictionary<string, string> colorFontWidth)
+        private static void FillCFWForDisplayableObject(DisplayableObject displayableObject, ref Dictionary<string, string> colorFontWidth)
         {
             double[] rgb = new double[3];
             try
             {
-                ufSession.Disp.AskColor(obj.Color, 0, out _, rgb);
+                ufSession.Disp.AskColor(displayableObject.Color, 0, out _, rgb);
                 string color = rgb[0].ToString(CultureInfo.InvariantCulture) + " " + rgb[1].ToString(CultureInfo.InvariantCulture) + " " + rgb[2].ToString(CultureInfo.InvariantCulture);
-                DisplayableObject.ObjectFont lineFont = obj.LineFont;
-                DisplayableObject.ObjectWidth lineWidth = obj.LineWidth;
+                DisplayableObject.ObjectFont lineFont = displayableObject.LineFont;
+                DisplayableObject.ObjectWidth lineWidth = displayableObject.LineWidth;
                 colorFontWidth.Add("Color", color);
                 colorFontWidth.Add("LineFont", lineFont.ToString());
                 colorFontWidth.Add("LineWidth", lineWidth.ToString());
@@ -585,15 +584,15 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     n++;
                 }
             }
-            var toId = GetEntityId(nxObject);
+            var entityId = GetEntityId(nxObject);
             if (nxObject is NXOpen.Curve)
             {
-                AddHideShowInfo(component, nxObject, componentId, groupId, toId, NXEntityType.CURVE, viewsToHide, viewNamesToHide);
+                AddHideShowInfo(component, nxObject, componentId, groupId, entityId, NXEntityType.CURVE, viewsToHide, viewNamesToHide);
             }
             else if (nxObject is NXOpen.Point)
             {
                 // Points pass their own id where curves pass the group id.
-                AddHideShowInfo(component, nxObject, componentId, toId, toId, NXEntityType.POINT, viewsToHide, viewNamesToHide);
+                AddHideShowInfo(component, nxObject, componentId, entityId, entityId, NXEntityType.POINT, viewsToHide, viewNamesToHide);
             }
         }
     }
