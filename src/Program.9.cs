@@ -307,10 +307,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             if (Tag.Null != pstag)
             {
                 Type pkModelType = pkModelAssembly.GetType("Selmevex.Core.Component.Cad.Parasolid.PkUtil");
-                MethodInfo getParastolidIdMethod = pkModelType.GetMethod("GetParasolidPersistentId");
+                MethodInfo getParasolidIdMethod = pkModelType.GetMethod("GetParasolidPersistentId");
                 // The helper returns int; it is cast to int and then to uint, so negative values
                 // wrap to large ids.
-                return (uint)(int)getParastolidIdMethod.Invoke(null, new object[] { (int)pstag });
+                return (uint)(int)getParasolidIdMethod.Invoke(null, new object[] { (int)pstag });
             }
             logger.Log(LogLevel.Warning, " -- Unable to SetParasolidIdentifier, as Tag.Null is not a valid psTag for object " + nxTag);
             return 0;
@@ -328,10 +328,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             if (Tag.Null != pstag)
             {
                 var pkUtilType = pkModelAssembly.GetType("Selmevex.Core.Component.Cad.Parasolid.PkUtil");
-                MethodInfo setParastolidIdAttributeMethod = pkUtilType.GetMethod("SetSelmevexIdAttribute");
+                MethodInfo setParasolidIdAttributeMethod = pkUtilType.GetMethod("SetSelmevexIdAttribute");
                 try
                 {
-                    setParastolidIdAttributeMethod.Invoke(null, new object[] { (int)pstag, entityId.ToString(CultureInfo.InvariantCulture) });
+                    setParasolidIdAttributeMethod.Invoke(null, new object[] { (int)pstag, entityId.ToString(CultureInfo.InvariantCulture) });
                 }
                 catch (Exception ex)
                 {
