@@ -311,14 +311,14 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             FillCFWForDisplayableObject(point, ref map);
             // Extract the point's name from the model
 
-            string pNamer = "";
+            string sourceName = "";
             // The name goes into cadIdToCustomNamesMap as a side effect. Here it is only used for
             // logging.
-            pNamer = DeterminePointSourceName(point, pointEntityId);
+            sourceName = DeterminePointSourceName(point, pointEntityId);
 
             //back to main code, make a new NXWireFrameGeometryInfo info for the geometry
             NXWireFrameGeometryInfo info = new NXWireFrameGeometryInfo(groupId, pointEntityId, ptCoords, NXEntityType.POINT, map);
-            logger.Log(LogLevel.Debug, "Adding point (" + point + " = " + pNamer + ") in component " + componentId + " to group " + groupId);
+            logger.Log(LogLevel.Debug, "Adding point (" + point + " = " + sourceName + ") in component " + componentId + " to group " + groupId);
 
             // the point is pushed on to the list of points contained in the wire frame
             // geometry of the component.
@@ -739,9 +739,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             {
                 int lastIndex = idHashSet.Count - 1;
                 int index = 0;
-                foreach (T jobId in idHashSet)
+                foreach (T id in idHashSet)
                 {
-                    outputString += jobId;
+                    outputString += id;
                     if (index++ != lastIndex)
                     {
                         outputString += ", ";
