@@ -171,18 +171,14 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                 double scaleFactor = GetScaleFactor(part);
 
-                double MeshFacetAngle = importOptions.MeshFacetAngle;
-
-                double MeshChordHeight = importOptions.MeshChordHeight;
-
                 // NX takes the facet angle in radians at a quarter of the plain degree conversion,
                 // so a MeshFacetAngle of 90 becomes 90 * PI / 720, about 0.3927, rather than PI /
                 // 2.
-                double nxMeshAngle = MeshFacetAngle * Math.PI / 720;
+                double nxMeshAngle = importOptions.MeshFacetAngle * Math.PI / 720;
                 // The chord height is tightened to a quarter of the import option, so 0.4 becomes
                 // 0.1, and this smaller value is the starting tolerance for every conic or spline
                 // in the group.
-                double nxMeshChordHeight = MeshChordHeight / 4;
+                double nxMeshChordHeight = importOptions.MeshChordHeight / 4;
 
                 // make sure the curveGroupId is the lowest id value of all the curves,
                 // even if the curves are presented after the groupId and do not have
