@@ -390,20 +390,20 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                             logger.LogDebug("    and has " + associatedObjects.Count + " associated objects.");
 
-                            foreach (NXObject obj in associatedObjects)
+                            foreach (NXObject nxObject in associatedObjects)
                             {
                                 // Only objects owned by this part itself, with no owning
                                 // component, and only points and curves are linked. Everything
                                 // else is ignored here.
-                                if (obj.OwningComponent == null)
+                                if (nxObject.OwningComponent == null)
                                 {
-                                    if (obj is NXOpen.Point || obj is NXOpen.Curve)
+                                    if (nxObject is NXOpen.Point || nxObject is NXOpen.Curve)
                                     {
                                         List<uint> pmisAssociatedWithCurveOrPoint;
-                                        if (!gbd.supplementalGeometryToPmiIdMap.TryGetValue(obj, out pmisAssociatedWithCurveOrPoint))
+                                        if (!gbd.supplementalGeometryToPmiIdMap.TryGetValue(nxObject, out pmisAssociatedWithCurveOrPoint))
                                         {
                                             pmisAssociatedWithCurveOrPoint = new List<uint>();
-                                            gbd.supplementalGeometryToPmiIdMap.Add(obj, pmisAssociatedWithCurveOrPoint);
+                                            gbd.supplementalGeometryToPmiIdMap.Add(nxObject, pmisAssociatedWithCurveOrPoint);
                                         }
 
                                         // The Contains checks keep both lists free of duplicates
@@ -420,9 +420,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                             gbd.pmiToSupplementalGeometryMap.Add(pmiEntityId, curvesAssociatedWithPmi);
                                         }
 
-                                        if (!curvesAssociatedWithPmi.Contains(obj))
+                                        if (!curvesAssociatedWithPmi.Contains(nxObject))
                                         {
-                                            curvesAssociatedWithPmi.Add(obj);
+                                            curvesAssociatedWithPmi.Add(nxObject);
                                         }
                                     }
                                 }
@@ -446,9 +446,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                     string buff = "";
                     int count = 0;
-                    foreach (NXObject obj in associatedGeometry)
+                    foreach (NXObject nxObject in associatedGeometry)
                     {
-                        buff = buff + " " + GetEntityId(obj);
+                        buff = buff + " " + GetEntityId(nxObject);
                         if (++count % 10 == 0)
                             buff += "\n";
                     }
@@ -495,8 +495,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         // if cross-hatching style is ignored(1). Default to material 'out'
 
                         assumeMaterialInPlane = false;
-                        bool hasWorkValue;
-                        if (cutViewToMaterialSideMap.TryGetValue(viewName, out hasWorkValue))
+                        bool storedMaterialInPlane;
+                        if (cutViewToMaterialSideMap.TryGetValue(viewName, out storedMaterialInPlane))
                         {
                             assumeMaterialInPlane = cutViewToMaterialSideMap[viewName];
                         }
