@@ -608,16 +608,16 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     }
                     else if (preprocessString.Contains("LoadOptions_SearchPaths: "))
                     {
-                        var wholeString = preprocessString.ToString();
+                        var wholeString = preprocessString;
 
                         // .substring in C# needs (start, width) as parameters
-                        var stringLength = (uint)wholeString.Length - 28 - 3; // original start is index 28 from prefix, the -3 is for the end of the line '"';\n'
+                        var stringLength = wholeString.Length - 28 - 3; // original start is index 28 from prefix, the -3 is for the end of the line '"';\n'
 
                         // Skips the fixed 28-character prefix of the SearchPaths line and drops
                         // the last 3 characters, then splits on quotes so each quoted path becomes
                         // one piece. A line of exactly 31 characters leaves nothing, and a shorter
                         // line makes Substring throw, which nothing here catches.
-                        var splat = wholeString.Substring(28, (int)stringLength).Split('"');
+                        var splat = wholeString.Substring(28, stringLength).Split('"');
 
                         List<string> mySearchPaths = new List<string>();
                         foreach (string current in splat)
@@ -810,8 +810,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 foreach (System.ServiceModel.Description.OperationDescription op in pipeFactory.Endpoint.Contract.Operations)
                 {
                     System.ServiceModel.Description.DataContractSerializerOperationBehavior dataContractBehavior =
-                        op.Behaviors.Find<System.ServiceModel.Description.DataContractSerializerOperationBehavior>()
-                        as System.ServiceModel.Description.DataContractSerializerOperationBehavior;
+                        op.Behaviors.Find<System.ServiceModel.Description.DataContractSerializerOperationBehavior>();
                     if (dataContractBehavior != null)
                     {
                         dataContractBehavior.MaxItemsInObjectGraph = int.MaxValue;
