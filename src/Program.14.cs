@@ -238,8 +238,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 }
                 catch (Exception ex)
                 {
-                    string exceptionMessage = "exception: " + ex.Message;
-                    logger.Log(LogLevel.Error, exceptionMessage);
+                    logger.Log(LogLevel.Error, "exception: " + ex.Message);
                     throw;
                 }
             }
@@ -410,14 +409,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 }
                 catch (NXOpen.NXException nxEx)
                 {
-                    string message = $"{nxEx.ErrorCode} {nxEx.Message}\n{nxEx.StackTrace}";
-                    logger.Log(LogLevel.Error, message);
+                    logger.Log(LogLevel.Error, $"{nxEx.ErrorCode} {nxEx.Message}\n{nxEx.StackTrace}");
                     return false;
                 }
                 catch (Exception ex)
                 {
-                    string message = $"{ex.Message}\n{ex.StackTrace}";
-                    logger.Log(LogLevel.Error, message);
+                    logger.Log(LogLevel.Error, $"{ex.Message}\n{ex.StackTrace}");
                     return false;
                 }
                 finally
@@ -543,9 +540,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 }
                 catch (Exception ex)
                 {
-                    string warning = "WARNING: Failure while trying to read load_options file: " + ex.Message;
-
-                    logger.Log(LogLevel.Warning, warning);
+                    logger.Log(LogLevel.Warning, "WARNING: Failure while trying to read load_options file: " + ex.Message);
                 }
             }
 
@@ -690,9 +685,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                 // Union removes duplicates, so a layer that belongs to several categories is
                 // listed only once.
-                IEnumerable<int> unionLayerCategories = layerNumbers.Union(layerCategories);
-
-                layerNumbers = unionLayerCategories.ToList();
+                layerNumbers = layerNumbers.Union(layerCategories).ToList();
             }
 
             return layerNumbers;
