@@ -681,11 +681,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     continue;
                 }
 
-                var layerCategories = nxLayerCategory.GetMemberLayers();
+                var memberLayers = nxLayerCategory.GetMemberLayers();
 
                 // Union removes duplicates, so a layer that belongs to several categories is
                 // listed only once.
-                layerNumbers = layerNumbers.Union(layerCategories).ToList();
+                layerNumbers = layerNumbers.Union(memberLayers).ToList();
             }
 
             return layerNumbers;
