@@ -55,7 +55,7 @@ public static partial class Program
 
     private static void SendData()
     {
-        using var logScopy = logger.BeginScope(nameof(SendData));
+        using var logScope = logger.BeginScope(nameof(SendData));
 
         // Nothing is sent without a channel. Each block below sends only when it has data, so
         // empty collections cause no calls.
@@ -364,7 +364,7 @@ public static partial class Program
     
     static void ProcessExplosions(Part nxPart)
     {
-        using var logScopy = logger.BeginScope(nameof(ProcessExplosions));
+        using var logScope = logger.BeginScope(nameof(ProcessExplosions));
         if (nxPart == null || rootCompAssy == null)
         {
             return;
@@ -469,7 +469,7 @@ public static partial class Program
     }
     static bool GetComponentAndPmiData(Part nxPart)
     {
-        using var logScopy = logger.BeginScope(nameof(GetComponentAndPmiData) + " for part " + nxPart);
+        using var logScope = logger.BeginScope(nameof(GetComponentAndPmiData) + " for part " + nxPart);
         bool success = true;
         try
         {
@@ -550,7 +550,7 @@ public static partial class Program
     static bool AddAssemblyInfo(Component component, Component parentComponentOrNullIfTopLevel)
     {
         bool isTopLevel = parentComponentOrNullIfTopLevel == null;
-        using var logScopy = logger.BeginScope($"AddAssemblyInfo for component: {component} parentComponent: {parentComponentOrNullIfTopLevel} topLevel? {(isTopLevel ? "yes" : "no")}");
+        using var logScope = logger.BeginScope($"AddAssemblyInfo for component: {component} parentComponent: {parentComponentOrNullIfTopLevel} topLevel? {(isTopLevel ? "yes" : "no")}");
 
         TraverseAssemblyAttributes(component, parentComponentOrNullIfTopLevel);
 
@@ -625,7 +625,7 @@ public static partial class Program
         logger.Log(LogLevel.Debug, $"Dump nxPart Views");
         foreach (View view in nxPart.Views)  // doesn't include cut and flattened views, so won't contribute to extra work in case of anything but the root part
         {
-            using var logScopy = logger.BeginScope($"View name = {view.Name}");
+            using var logScope = logger.BeginScope($"View name = {view.Name}");
             // The customer default is parsed as a ScaleAdjustment. When parsing fails, the value
             // stays at its zero value.
             ufSession.UF.GetCustomerDefault("UG_viewFittingOption", 0, out string viewFitOption);
