@@ -426,15 +426,15 @@ public static partial class Program
                 }
 
                 if (!groupBuilderData.supplementalGeometryNotInPmiToViewNameMap.TryGetValue(
-                        curve, out List<string> pmiViewNames))
+                        curve, out List<string> curveViewNames))
                 {
-                    pmiViewNames = new List<string>();
-                    groupBuilderData.supplementalGeometryNotInPmiToViewNameMap.Add(curve, pmiViewNames);
+                    curveViewNames = new List<string>();
+                    groupBuilderData.supplementalGeometryNotInPmiToViewNameMap.Add(curve, curveViewNames);
                 }
 
-                if (!pmiViewNames.Contains(viewName))
+                if (!curveViewNames.Contains(viewName))
                 {
-                    pmiViewNames.Add(viewName);
+                    curveViewNames.Add(viewName);
                 }
 
                 if (!viewThatTracelineVisibleInNames.Contains(viewName))
