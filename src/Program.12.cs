@@ -211,11 +211,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			NXObject.AttributeInformation[] attrInfoArray = nxObject.GetUserAttributes(); // only get Primitive Types
 			foreach (NXObject.AttributeInformation attrInfo in attrInfoArray)
 			{
-				NXObject.AttributeType attrType;
 				try
 				{
-					attrType = attrInfo.Type;
-					switch (attrType)
+					switch (attrInfo.Type)
 					{
 						case NXObject.AttributeType.Integer:
 							AddKeyValuePairToDictionary(attrInfo.Title, nxObject.GetIntegerAttribute(attrInfo.Title), attribDict);
