@@ -62,11 +62,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			{
 				foreach (var geometry in pmiEntry.Value)
 				{
-					if (gbd.supplementalGeometryToPmiIdMap.TryGetValue(geometry, out List<uint> tokenPmiIds))
+					if (gbd.supplementalGeometryToPmiIdMap.TryGetValue(geometry, out List<uint> pmiIds))
 					{
 						// PMIGroup: 12344__*--*__12345__*--*__
-						tokenPmiIds.Sort();
-						var groupName = tokenPmiIds
+						pmiIds.Sort();
+						var groupName = pmiIds
 							.Aggregate(selmevexPMIGroupPrefix,
 							(current, pmi) => current + pmi.ToString(CultureInfo.InvariantCulture) + selmevexNameSeparator);
 
@@ -109,7 +109,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 				viewNamesForThisGeometry.Sort();
 				// ViewGroup: View1__*--*__View2__*--*__
 				var groupName = selmevexViewGroupPrefix;
-				groupName = viewNamesForThisGeometry.Aggregate(groupName, (current, other) => current + other + selmevexNameSeparator);
+				groupName = viewNamesForThisGeometry.Aggregate(groupName, (current, viewName) => current + viewName + selmevexNameSeparator);
 
 				if (!gbd.groupNameToSupplementalGeometryMap.TryGetValue(groupName, out List<NXObject> nxGeometryList))
 				{
@@ -178,9 +178,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			foreach (var element in gbd.groupNameToSupplementalGeometryMap)
 			{
 				string currentGroupName = element.Key;
-				var listGbds = element.Value;
+				var geometries = element.Value;
 
-				AddCurvesAndPointsForGroup(nxPart, component, currentGroupName, viewNameToViews, listGbds);
+				AddCurvesAndPointsForGroup(nxPart, component, currentGroupName, viewNameToViews, geometries);
 			}
 		}
 
