@@ -492,8 +492,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			for (int i = 0; i < loadStatus.NumberUnloadedParts; i++)
 			{
 				// Only statuses other than this one count as failures and are logged and
-				// collected; the logged code is the status minus the module base. The magic values
-				// are taken as they stand.
+				// collected; the logged code is the status minus the module base.
 				if (loadStatus.GetStatus(i) != 0x9c822)
 				{
 					logger.Log(LogLevel.Error, "FAILURE during import: " + (loadStatus.GetStatus(i) - 0x9c400) + " = " + loadStatus.GetStatusDescription(i));
