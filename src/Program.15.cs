@@ -478,9 +478,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
             string nxFilePath = string.Empty;
             string temporaryDir = string.Empty;
-            string jtAbsoluteFilePath = string.Empty;
+            string nxBaseDirectory = string.Empty;
             string translatorSrcPid = string.Empty;
-            string cadHostVersion = string.Empty;
+            string coreVersion = string.Empty;
             // Each flag reads the next argument. A flag given as the last argument makes args[++i]
             // throw, before logging is set up.
             for (int i = 0; i < args.Length; i++) {
@@ -490,11 +490,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     temporaryDir = args[++i];
                     // setting for use in MbdAdvImport, see call to LoadAssemblySettings
                 } else if (args[i] == "-p") {
-                    jtAbsoluteFilePath = args[++i];
+                    nxBaseDirectory = args[++i];
                 } else if (args[i] == "-pid") {
                     translatorSrcPid = args[++i];
                 } else if (args[i] == "-version") {
-                    cadHostVersion = args[++i];
+                    coreVersion = args[++i];
                 } else if (args[i] == "-debugFileName") {
                     processDebugFileName = args[++i];
                     // Debug printing turns on only when a real file with that name exists. The
@@ -505,7 +505,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             SetUpLoggingDocument();
             // The pid and version arguments are optional here, but a missing version fails the
             // version check further down.
-            if (nxFilePath == string.Empty || temporaryDir == string.Empty || jtAbsoluteFilePath == string.Empty) {
+            if (nxFilePath == string.Empty || temporaryDir == string.Empty || nxBaseDirectory == string.Empty) {
                 Console.WriteLine("Usage: CoreNXOpenTranslator -i [<NXFileLocation>] -o [<JTFolderPath>] -p [<NXInstallPath>]");
                 Console.WriteLine("CoreNXOpenTranslator cannot be run since arguments are incorrect.");
                 return;
@@ -532,9 +532,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                 // The version must match exactly, using the full four-part assembly version
                 // string. If -version was not given, the run stops here.
-                if (nxTranslatorVersion != cadHostVersion) {
+                if (nxTranslatorVersion != coreVersion) {
                     logger.Log(LogLevel.Error, "Selmevex Core and NX Advanced MBD Adapter versions are different. Selmevex Core version : "
-                        + cadHostVersion + " NX MBD Advanced Adapter version : " + nxTranslatorVersion + ".");
+                        + coreVersion + " NX MBD Advanced Adapter version : " + nxTranslatorVersion + ".");
 
                     return;
                 }
@@ -596,7 +596,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 // call.
                 if (needExternalJtTranslation) {
                     logger.Log(LogLevel.Information, "Needed External translation of JT");
-                    TranslateNXFileToJtExternal(mbdFile, temporaryDir, jtAbsoluteFilePath);
+                    TranslateNXFileToJtExternal(mbdFile, temporaryDir, nxBaseDirectory);
                 }
             } catch (Exception exc) {
                 logger.Log(LogLevel.Error, exc.Message + "\n" + exc.StackTrace);
