@@ -84,7 +84,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 AddPmiClassType(annotation);
 
                 // The order of these tests matters because the types overlap. Fcf is tested before
-                // Gdt, which the cast to Gdt below relies on. ProcessSpecification is tested
+                // Gdt. ProcessSpecification is tested
                 // before PmiAttribute, so AddPmiAttribute's own ProcessSpecification case is only
                 // reached when it is called from elsewhere. The Pmi angular dimensions are tested
                 // before AngularDimension, so they get only the base dimension data and no angular
@@ -107,7 +107,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         // and the attributes below are still recorded for this frame.
                         try
                         {
-                            fcfFrameData = ((Gdt)fcf).GetFcfFrameData();
+                            fcfFrameData = fcf.GetFcfFrameData();
                         }
                         catch
                         {
@@ -313,7 +313,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     if (Program.GetNXObjectFromTag(viewDependentAnnotation) is Annotation annotationDependentView)
                     {
                         logger.Log(LogLevel.Debug, "     --Adding viewDependentAnnotation to annotations: " + annotationDependentView + " " + annotationDependentView.Name + "EntityId: " + Program.GetEntityId(annotationDependentView) + " for view: " + modelingView.Name);
-                        AddAnnotationAttributes(part, (Annotation)annotationDependentView);
+                        AddAnnotationAttributes(part, annotationDependentView);
                     }
                     // Advances the cursor. Without this call the while loop would never end.
                     Program.ufSession.View.CycleObjects(modelingView.Tag, UFView.CycleObjectsEnum.VIEW_RELATED_ANNOTATIONS, ref viewDependentAnnotation);
