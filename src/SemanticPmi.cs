@@ -294,8 +294,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             {
                 // One PMI can have several display instances, and each instance is recorded under
                 // its own entity id.
-                var ees = pmi.GetDisplayInstances();
-                foreach (var annotation in ees)
+                foreach (var annotation in pmi.GetDisplayInstances())
                 {
                     AddAnnotationAttributes(part, annotation);
                 }
