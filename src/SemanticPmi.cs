@@ -309,10 +309,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 {
                     // Objects that are not annotations are skipped, but the cycle still advances
                     // past them.
-                    if (Program.GetNXObjectFromTag(viewDependentAnnotation) is Annotation annotationDependentView)
+                    if (Program.GetNXObjectFromTag(viewDependentAnnotation) is Annotation annotation)
                     {
-                        logger.Log(LogLevel.Debug, "     --Adding viewDependentAnnotation to annotations: " + annotationDependentView + " " + annotationDependentView.Name + "EntityId: " + Program.GetEntityId(annotationDependentView) + " for view: " + modelingView.Name);
-                        AddAnnotationAttributes(part, annotationDependentView);
+                        logger.Log(LogLevel.Debug, "     --Adding viewDependentAnnotation to annotations: " + annotation + " " + annotation.Name + "EntityId: " + Program.GetEntityId(annotation) + " for view: " + modelingView.Name);
+                        AddAnnotationAttributes(part, annotation);
                     }
                     // Advances the cursor. Without this call the while loop would never end.
                     Program.ufSession.View.CycleObjects(modelingView.Tag, UFView.CycleObjectsEnum.VIEW_RELATED_ANNOTATIONS, ref viewDependentAnnotation);
@@ -989,13 +989,13 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 foreach (FcfFrame frame in frames)
                 {
                     logger.Log(LogLevel.Debug, "processing frame " + i.ToString());
-                    string result = "f" + i++.ToString(CultureInfo.InvariantCulture) + "_";
-                    AddMaterialConditionModifiers(result, pmiId, frame.GetMaterialConditionModifiers());
-                    AddDatumReference(result + "primary", pmiId, frame.GetPrimaryDatumReference());
-                    AddDatumReference(result + "secondary", pmiId, frame.GetSecondaryDatumReference());
-                    AddDatumReference(result + "tertiary", pmiId, frame.GetTertiaryDatumReference());
-                    AddKeyValuePairToDictionary(pmiId, result + "tolerance", frame.GetTolerance());
-                    AddKeyValuePairToDictionary(pmiId, result + "toleranceZoneShape", Enum.GetName(typeof(ToleranceZoneShape), frame.ToleranceZoneShape));
+                    string prefix = "f" + i++.ToString(CultureInfo.InvariantCulture) + "_";
+                    AddMaterialConditionModifiers(prefix, pmiId, frame.GetMaterialConditionModifiers());
+                    AddDatumReference(prefix + "primary", pmiId, frame.GetPrimaryDatumReference());
+                    AddDatumReference(prefix + "secondary", pmiId, frame.GetSecondaryDatumReference());
+                    AddDatumReference(prefix + "tertiary", pmiId, frame.GetTertiaryDatumReference());
+                    AddKeyValuePairToDictionary(pmiId, prefix + "tolerance", frame.GetTolerance());
+                    AddKeyValuePairToDictionary(pmiId, prefix + "toleranceZoneShape", Enum.GetName(typeof(ToleranceZoneShape), frame.ToleranceZoneShape));
                 }
             }
         }
