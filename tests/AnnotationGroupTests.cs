@@ -11,7 +11,7 @@ namespace CoreNXOpenTranslator.Tests
     using Xunit;
 
     /// <summary>
-    /// Issue 6: annotations to lines and text, tabular notes, composite PMI, supplemental geometry
+    /// Annotations to lines and text, tabular notes, composite PMI, supplemental geometry
     /// groups, flat patterns, datums and datum targets, part lists; on tests/parts/annotations
     /// (the single-part sample extended), tests/parts/annotations_cart (the assembly sample) and the
     /// small parts of tests/parts/tables.

@@ -16,7 +16,7 @@ namespace CoreNXOpenTranslator.Tests
         public readonly Conversion Missing = Conversion.Run("cart_missing/cart.prt");
     }
 
-    /// <summary>Issue 5: converting an assembly.</summary>
+    /// <summary>Converting an assembly.</summary>
     public class AssemblyTests : IClassFixture<CartConversions>
     {
         static readonly string Parts = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "parts");

@@ -16,7 +16,7 @@ namespace CoreNXOpenTranslator.Tests
     using Xunit;
 
     /// <summary>
-    /// Issue 4: what reaches Core when a single part is converted (tests/parts/single/bracket.prt,
+    /// What reaches Core when a single part is converted (tests/parts/single/bracket.prt,
     /// the sample with a colour palette, a Parasolid id, PMI attributes, a drafting note and a named
     /// datum coordinate system added), and the rules the jobs rest on.
     /// </summary>
