@@ -234,11 +234,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         {
                             // The result gets one entry set per cut view, so a face shown in
                             // several cut views can add its objects more than once.
-                            if (part.CutViews.IsUncutBodyOfView(nxBody, cutView, out Body nxCutBody))
+                            if (part.CutViews.IsUncutBodyOfView(nxBody, cutView, out Body nxUncutBody))
                             {
                                 // If the body is an uncut body but no mapped cut faces exist,
                                 // nothing is added for this view, so the original face is dropped.
-                                if (cutBodyIdToFacesMap.TryGetValue(GetEntityId(nxCutBody), out var faceIdToCutFacesMap) &&
+                                if (cutBodyIdToFacesMap.TryGetValue(GetEntityId(nxUncutBody), out var faceIdToCutFacesMap) &&
                                     faceIdToCutFacesMap.TryGetValue(faceId, out var nxCutFaces))
                                 {
                                     result.AddRange(nxCutFaces);
