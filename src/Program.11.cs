@@ -258,7 +258,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     if ( IsSupplGeoScope || gbd.annotationNameToCompositePMI.Count > 0 )
                         {
                         CollectNonPMISupplGeomGroups(nxPart, nxComponent, viewNameToViewMap, viewNameToVisibleLayersMap, layerIdToNXObjectsMap, gbd);
-                        CollectGDBDataIntoGeometryGroups(gbd, viewNameToViewMap);
+                        CollectGBDDataIntoGeometryGroups(gbd, viewNameToViewMap);
                         AddAllGBDGeomGroups(nxPart, nxComponent, viewNameToViewMap, gbd);
                         HijackSupplementalGeometryNames(nxPart);
                         }

@@ -25,7 +25,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
 	public static partial class Program
 	{
-		private static void CollectGDBDataIntoGeometryGroups(SupplementalGeometryGroupBuilderData gbd, Dictionary<string, ModelingView> viewNameToViewMap)
+		private static void CollectGBDDataIntoGeometryGroups(SupplementalGeometryGroupBuilderData gbd, Dictionary<string, ModelingView> viewNameToViewMap)
 		{
 			logger.Log(LogLevel.Debug, "Assigning supplemental geometry to curveGroups");
 			logger.Log(LogLevel.Debug, "=======================================================");

@@ -302,7 +302,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
             // Collecting and adding the geometry groups must come after the unpack, because the
             // composite lookup below depends on the entries that conversion created.
-            CollectGDBDataIntoGeometryGroups(gbd, viewNameToViewMap);
+            CollectGBDDataIntoGeometryGroups(gbd, viewNameToViewMap);
 
             AddAllGBDGeomGroups(prototypeOwningPart, nxComponent, viewNameToViewMap, gbd);
 
